@@ -66,6 +66,8 @@ namespace RVRepairVan.Persistence
             public int PackageErrand;
             public string Paint = "";
             public string Paint2 = "";
+            /// <summary>The chassis tuning kept with the RV, key by key (RvTuning).</summary>
+            public System.Collections.Generic.Dictionary<string, string> Tuning = new();
         }
 
         // ---- the facade -------------------------------------------------------------------
@@ -87,6 +89,7 @@ namespace RVRepairVan.Persistence
         /// </summary>
         internal string Paint { get { return _state.Paint ?? ""; } set { _state.Paint = value ?? ""; } }
         internal string Paint2 { get { return _state.Paint2 ?? ""; } set { _state.Paint2 = value ?? ""; } }
+        internal System.Collections.Generic.Dictionary<string, string> Tuning => _state.Tuning ??= new();
         internal int PackageErrand { get { return _state.PackageErrand; } set { _state.PackageErrand = value; } }
 
         /// <summary>The away pose: where the van was left and the heading it had.</summary>

@@ -14,7 +14,7 @@ using HarmonyLib;
 using Il2CppScheduleOne.Persistence;
 using MelonLoader;
 using Newtonsoft.Json;
-using RepairSave;
+using static RVRepairVan.Persistence.RepairSave;
 
 namespace RVRepairVan.Persistence
 {

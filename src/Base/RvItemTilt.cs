@@ -32,7 +32,7 @@ internal static class RvItemTilt
     // The RV's tilt as seen from itself - the frame this item was given its
     // pose in. Identity and false while no RV exists or the transform is not
     // on the chassis; false also when the tilt is negligible.
-    private static bool AwayFrame(Transform t, out Quaternion away)
+    internal static bool AwayFrame(Transform t, out Quaternion away)
     {
         away = Quaternion.identity;
         var chassis = RvMobile.Chassis;

@@ -27,7 +27,9 @@ namespace Il2CppScheduleOne.Persistence
     {
         public string LoadedGameFolderPath { get; set; }
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public void QueueLoadRequest(object request) { LastRequest = request; }
+        public void QueueLoadRequest(object request) { LastRequest = request; Loading?.Invoke(LoadedGameFolderPath); }
+        /// <summary>Stand-in only: the load itself (S1API reads its saveables from the folder).</summary>
+        public static event Action<string> Loading;
         public object LastRequest;
     }
     public class SaveManager : DevUtilities.Singleton<SaveManager>
@@ -43,6 +45,7 @@ namespace Il2CppScheduleOne.Money
 {
     public class MoneyManager : DevUtilities.NetworkSingleton<MoneyManager>
     {
+        public float cashBalance;
         public static string FormatAmount(float amount, bool showDecimals = false, bool includeColor = false) =>
             "$" + (showDecimals ? amount.ToString("N2", System.Globalization.CultureInfo.InvariantCulture) : Mathf.RoundToInt(amount).ToString("N0", System.Globalization.CultureInfo.InvariantCulture));
     }

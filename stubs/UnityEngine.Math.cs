@@ -348,4 +348,28 @@ namespace UnityEngine
             return a + (b - a) * v;
         }
     }
+
+    /// <summary>Keys kept sorted by time; evaluated by straight lines between them, flat outside.</summary>
+    public class AnimationCurve
+    {
+        private readonly System.Collections.Generic.List<Vector2> _keys = new System.Collections.Generic.List<Vector2>();
+        public int length => _keys.Count;
+        public int AddKey(float time, float value)
+        {
+            int i = 0;
+            while (i < _keys.Count && _keys[i].x < time) i++;
+            if (i < _keys.Count && _keys[i].x == time) return -1;
+            _keys.Insert(i, new Vector2(time, value));
+            return i;
+        }
+        public float Evaluate(float time)
+        {
+            if (_keys.Count == 0) return 0f;
+            if (time <= _keys[0].x) return _keys[0].y;
+            for (int i = 1; i < _keys.Count; i++)
+                if (time <= _keys[i].x)
+                    return Mathf.Lerp(_keys[i - 1].y, _keys[i].y, (time - _keys[i - 1].x) / (_keys[i].x - _keys[i - 1].x));
+            return _keys[_keys.Count - 1].y;
+        }
+    }
 }

@@ -319,4 +319,6 @@ namespace UnityEngine
         public static implicit operator int(LayerMask m) => m.value;
         public static implicit operator LayerMask(int v) => new LayerMask { value = v };
     }
+
+    public class RectTransform : Transform { }
 }

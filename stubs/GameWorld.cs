@@ -10,14 +10,21 @@ using UnityEngine.Events;
 
 namespace UnityEngine.Events
 {
-    public delegate void UnityAction();
+    /// <summary>As in the interop layer, a wrapper object that a System.Action converts to.</summary>
+    public class UnityAction
+    {
+        private readonly Action _a;
+        private UnityAction(Action a) { _a = a; }
+        public static implicit operator UnityAction(Action a) => a == null ? null : new UnityAction(a);
+        public void Invoke() => _a();
+    }
     public class UnityEvent
     {
         private readonly List<UnityAction> _calls = new List<UnityAction>();
         public void AddListener(UnityAction a) => _calls.Add(a);
         public void RemoveListener(UnityAction a) => _calls.Remove(a);
         public void RemoveAllListeners() => _calls.Clear();
-        public void Invoke() { foreach (var a in _calls.ToArray()) a(); }
+        public void Invoke() { foreach (var a in _calls.ToArray()) a.Invoke(); }
     }
     public class UnityEvent<T>
     {
@@ -205,8 +212,15 @@ namespace Il2CppScheduleOne.Delivery
 
 namespace Il2CppScheduleOne.Tiles
 {
-    public class Grid : MonoBehaviour { }
+    public class Tile : MonoBehaviour { public Coordinate Coord; }
+    public class Grid : MonoBehaviour
+    {
+        public List<Tile> Tiles = new List<Tile>();
+        public Tile GetTile(Coordinate c) => Tiles.Find(t => t.Coord.x == c.x && t.Coord.y == c.y);
+    }
     public class FootprintTile : MonoBehaviour { public int X, Y; }
+    public class ProceduralTile : MonoBehaviour { }
+    public class FootprintMatch { public ProceduralTile tile; public Coordinate coord; }
     public struct Coordinate { public int x, y; public Coordinate(int x, int y) { this.x = x; this.y = y; } }
     public class CoordinatePair { public Coordinate coord1, coord2; }
 }
@@ -231,8 +245,9 @@ namespace Il2CppScheduleOne.EntityFramework
     public class ProceduralGridItem : BuildableItem
     {
         public int Rotation;
-        public Il2CppSystem.Collections.Generic.List<Tiles.FootprintTile> footprintTileMatches = new Il2CppSystem.Collections.Generic.List<Tiles.FootprintTile>();
-        public Tiles.FootprintTile GetFootprintTile(Tiles.Coordinate coord) => null;
+        public Il2CppSystem.Collections.Generic.List<Tiles.FootprintMatch> footprintTileMatches = new Il2CppSystem.Collections.Generic.List<Tiles.FootprintMatch>();
+        public List<Tiles.FootprintTile> Footprints = new List<Tiles.FootprintTile>();
+        public Tiles.FootprintTile GetFootprintTile(Tiles.Coordinate coord) => Footprints.Find(f => f.X == coord.x && f.Y == coord.y);
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         public virtual void RefreshTransform() { }
@@ -246,6 +261,9 @@ namespace Il2CppScheduleOne.Interaction
         public enum EInteractableState { Default, Invalid, Disabled, Label }
         public string Message = "";
         public EInteractableState State;
+        public float MaxInteractionRange = 5f;
+        public bool RequiresUniqueClick;
+        public UnityEvent onHovered = new UnityEvent();
         public UnityEvent onInteractStart = new UnityEvent();
         public void SetMessage(string message) => Message = message;
         public void SetInteractableState(EInteractableState state) => State = state;

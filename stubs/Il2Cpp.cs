@@ -22,6 +22,7 @@ namespace Il2CppInterop.Runtime.InteropTypes.Arrays
         public IEnumerator<T> GetEnumerator() => ((IEnumerable<T>)_items).GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => _items.GetEnumerator();
         public static implicit operator Il2CppReferenceArray<T>(T[] items) => items == null ? null : new Il2CppReferenceArray<T>(items);
+        public static implicit operator T[](Il2CppReferenceArray<T> a) => a == null ? null : (T[])a._items.Clone();
     }
 
     public class Il2CppStructArray<T> : IEnumerable<T> where T : unmanaged
@@ -45,6 +46,7 @@ namespace Il2CppInterop.Runtime.InteropTypes.Arrays
         public IEnumerator<T> GetEnumerator() { for (int i = 0; i < Length; i++) yield return this[i]; }
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
         public static implicit operator Il2CppStructArray<T>(T[] items) => items == null ? null : new Il2CppStructArray<T>(items);
+        public static implicit operator T[](Il2CppStructArray<T> a) => a?.ToArray();
     }
 }
 

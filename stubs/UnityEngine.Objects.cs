@@ -37,9 +37,12 @@ namespace UnityEngine
 
         public static T Instantiate<T>(T original) where T : Object => (T)original.Clone(null);
         public static T Instantiate<T>(T original, Transform parent) where T : Object => (T)original.Clone(parent);
+        public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object => (T)original.Clone(parent);
         internal virtual Object Clone(Transform parent) => (Object)MemberwiseClone();
         public static T[] FindObjectsOfType<T>() where T : Object =>
             GameObject.All.Where(g => g.activeInHierarchy).SelectMany(g => g.Components).OfType<T>().ToArray();
+        public static T[] FindObjectsOfType<T>(bool includeInactive) where T : Object => !includeInactive ? FindObjectsOfType<T>() :
+            GameObject.All.SelectMany(g => g.Components).Where(c => !c._destroyed).OfType<T>().ToArray();
         public static T FindObjectOfType<T>() where T : Object => FindObjectsOfType<T>().FirstOrDefault();
     }
 

@@ -18,6 +18,7 @@ namespace UnityEngine.AI
     {
         public NavMeshObstacleShape shape { get; set; }
         public bool carving { get; set; }
+        public bool carveOnlyStationary { get; set; }
         public Vector3 center { get; set; }
         public Vector3 size { get; set; } = Vector3.one;
     }
@@ -33,6 +34,7 @@ namespace UnityEngine
         public Vector2[] uv { get; set; } = new Vector2[0];
         public int[] triangles { get; set; } = new int[0];
         public int subMeshCount { get; set; } = 1;
+        public Matrix4x4[] bindposes { get; set; } = new Matrix4x4[0];
         public void RecalculateBounds()
         {
             if (vertices.Length == 0) { bounds = new Bounds(); return; }
@@ -70,6 +72,7 @@ namespace UnityEngine
         public void SetColor(string n, Color c) => _props[n] = c;
         public Color GetColor(string n) => _props.TryGetValue(n, out var v) && v is Color c ? c : Color.white;
         public void SetFloat(string n, float f) => _props[n] = f;
+        public void SetOverrideTag(string tag, string value) => _props["tag:" + tag] = value;
         public float GetFloat(string n) => _props.TryGetValue(n, out var v) && v is float f ? f : 0f;
         public void SetTexture(string n, Texture t) => _props[n] = t;
         public Texture GetTexture(string n) => _props.TryGetValue(n, out var v) ? v as Texture : null;
@@ -113,7 +116,7 @@ namespace UnityEngine
         public TextureFormat format { get; }
         public override int mipmapCount => _mips;
         public bool isReadable { get; set; } = true;
-        public Color32[] GetPixels32() => (Color32[])_pixels.Clone();
+        public Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppStructArray<Color32> GetPixels32() => _pixels;
         public void SetPixels32(Color32[] p) { if (p.Length != _pixels.Length) throw new ArgumentException("pixel count"); _pixels = (Color32[])p.Clone(); }
         /// <summary>Takes RGBA32 bytes, level 0 first; further mip levels are accepted and ignored.</summary>
         public void LoadRawTextureData(byte[] data)
@@ -179,6 +182,9 @@ namespace UnityEngine
         public bool forceRenderingOff { get; set; }
         public ShadowCastingMode shadowCastingMode { get; set; } = ShadowCastingMode.On;
         public bool receiveShadows { get; set; } = true;
+        /// <summary>Stand-in only: set by a scene that combines static meshes.</summary>
+        public bool isPartOfStaticBatch { get; set; }
+        public Transform staticBatchRootTransform { get; set; }
         public Material[] sharedMaterials { get; set; } = new Material[0];
         public Material sharedMaterial
         {
@@ -192,7 +198,7 @@ namespace UnityEngine
         /// <summary>World axis-aligned box of the local bounds.</summary>
         public Bounds bounds => Physics.WorldBox(transform, LocalBounds);
     }
-    public class MeshRenderer : Renderer { }
+    public class MeshRenderer : Renderer { public int subMeshStartIndex { get; set; } }
     public class SkinnedMeshRenderer : Renderer
     {
         public Mesh sharedMesh { get; set; }
@@ -260,10 +266,12 @@ namespace UnityEngine
         public Mesh sharedMesh { get; set; }
         internal override Bounds LocalBox => sharedMesh?.bounds ?? new Bounds();
     }
+    public struct JointSpring { public float spring, damper, targetPosition; }
     public class WheelCollider : Collider
     {
         public float radius { get; set; } = 0.4f;
         public float suspensionDistance { get; set; } = 0.3f;
+        public JointSpring suspensionSpring { get; set; } = new JointSpring { spring = 35000f, damper = 4500f, targetPosition = 0.5f };
         public float motorTorque { get; set; }
         public float brakeTorque { get; set; }
         public float steerAngle { get; set; }

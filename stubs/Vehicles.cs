@@ -116,6 +116,8 @@ namespace Il2CppScheduleOne.Map
     {
         public string MainText { get; private set; } = "";
         public RectTransform UI;
+        public bool UISetup;
+        public RectTransform IconContainer;
         public void SetMainText(string text) { MainText = text; }
     }
 

@@ -48,6 +48,7 @@ namespace RVRepairVan.Persistence
         [HarmonyPriority(Priority.First)]
         private static void Prefix()
         {
+            BeginLoad();
             // Declared outside the try so the error log can name the folder when a later step
             // throws.
             string folder = null;

@@ -1,0 +1,94 @@
+// The example host: does MelonLoader's part for the mod and no more - creates Core, applies the
+// mod's Harmony patches, calls it at start, on a scene load and on every frame. The scene it
+// loads is the least the mod looks for: the RV property with its model, Marco and the game's
+// managers.
+using System.IO;
+using Il2CppScheduleOne.GameTime;
+using Il2CppScheduleOne.Money;
+using Il2CppScheduleOne.NPCs.CharacterClasses;
+using Il2CppScheduleOne.Persistence;
+using Il2CppScheduleOne.Property;
+using Il2CppScheduleOne.Vehicles;
+using MelonLoader;
+using UnityEngine;
+
+namespace RVRepairVan.Example;
+
+public static class Host
+{
+    public static Core Mod { get; private set; }
+
+    /// <summary>What the loader does at start; once a process, as the loader does.</summary>
+    public static Core Start()
+    {
+        if (Mod != null) return Mod;
+        Mod = new Core();
+        Mod.HarmonyInstance.PatchAll(typeof(Core).Assembly);
+        Mod.OnInitializeMelon();
+        return Mod;
+    }
+
+    /// <summary>Loads the save in the folder and then the Main scene, unloading the scene before.</summary>
+    public static void LoadMain(string saveFolder)
+    {
+        Start();
+        if (LoadManager.Instance != null)
+        {
+            Mod.OnSceneWasUnloaded(1, Core.MainScene);
+            GameObject.DestroyAll();
+        }
+        BuildScene();
+        LoadManager.Instance.LoadedGameFolderPath = saveFolder;
+        LoadManager.Instance.QueueLoadRequest(saveFolder);
+        Mod.OnSceneWasLoaded(1, Core.MainScene);
+    }
+
+    private static void BuildScene()
+    {
+        var managers = new GameObject("Managers");
+        TimeManager.Instance = managers.AddComponent<TimeManager>();
+        LoadManager.Instance = managers.AddComponent<LoadManager>();
+        SaveManager.Instance = managers.AddComponent<SaveManager>();
+        MoneyManager.Instance = managers.AddComponent<MoneyManager>();
+        VehicleManager.Instance = managers.AddComponent<VehicleManager>();
+
+        var rv = new GameObject("RV").AddComponent<RV>();
+        rv.PropertyCode = "rv";
+        rv.transform.position = new Vector3(10f, 0f, 20f);
+        var model = new GameObject("RVModel").transform;
+        model.SetParent(rv.transform, false);
+        var inner = new GameObject("rv").transform;
+        inner.SetParent(model, false);
+        new GameObject("Main").transform.SetParent(inner, false);
+
+        var marco = new GameObject("Marco").AddComponent<Marco>();
+        marco.ID = "marco_baron";
+        marco.transform.position = new Vector3(-5f, 0f, 3f);
+    }
+
+    /// <summary>Runs frames as the engine does: fixed step, update, coroutines, late update.</summary>
+    public static void Frames(int count, int gameMinutesPerFrame = 0)
+    {
+        for (int i = 0; i < count; i++)
+        {
+            Time.time += Time.deltaTime;
+            Time.unscaledTime += Time.deltaTime;
+            Time.frameCount++;
+            if (TimeManager.Instance != null) TimeManager.Instance.TotalMinutes += gameMinutesPerFrame;
+            Mod.OnFixedUpdate();
+            Mod.OnUpdate();
+            MelonCoroutines.Tick();
+            Mod.OnLateUpdate();
+        }
+    }
+
+    /// <summary>The game's save: the saveables write to the loaded folder.</summary>
+    public static void Save() => SaveManager.Instance.Save();
+
+    public static string NewSaveFolder(string name)
+    {
+        string dir = Path.Combine(Path.GetTempPath(), "rvrepairvan", name + "_" + Path.GetRandomFileName());
+        Directory.CreateDirectory(dir);
+        return dir;
+    }
+}

@@ -1,0 +1,73 @@
+using System.IO;
+using System.Linq;
+using Newtonsoft.Json.Linq;
+using RVRepairVan.Example;
+using RVRepairVan.Persistence;
+using Xunit;
+
+namespace RVRepairVan.Tests;
+
+public class SaveTests
+{
+    private static string Folder(string save) => Path.GetDirectoryName(Game.StateFile(save));
+
+    private static string OldSave(params (string name, string json)[] files)
+    {
+        string save = Host.NewSaveFolder("old");
+        Directory.CreateDirectory(Folder(save));
+        foreach (var (name, json) in files) File.WriteAllText(Path.Combine(Folder(save), name + ".json"), json);
+        return save;
+    }
+
+    [Fact]
+    public void FreshSaveWritesFormat2AndStoreValuesSurviveSaveAndLoad()
+    {
+        string save = Game.Fresh();
+        RepairStateStore.SetBatteryDead(true);
+        RepairStateStore.SetLastDriven(777);
+        Host.Save();
+        JObject file = JObject.Parse(File.ReadAllText(Game.StateFile(save)));
+        Assert.Equal(2, (int)file["Format"]);
+        Assert.True((bool)file["BatteryDead"]);
+        Assert.False((bool)file["Repaired"]);
+
+        Game.Fresh();
+        Assert.False(RepairStateStore.GetBatteryDead());
+        Host.LoadMain(save);
+        Assert.True(RepairStateStore.GetBatteryDead());
+        Assert.Equal(777, RepairStateStore.GetLastDriven());
+    }
+
+    [Fact]
+    public void OldPerFieldFilesMigrateAndGoOnTheNextSave()
+    {
+        string save = OldSave(("rv_repaired", "true"), ("rv_stage", "2"), ("rv_last_driven", "55"));
+        Host.LoadMain(save);
+        Assert.True(RepairStateStore.GetRepaired());
+        Assert.Equal(2, RepairStateStore.GetStage());
+        Assert.Equal(55, RepairStateStore.GetLastDriven());
+        Host.Save();
+        Assert.Equal(new[] { "rv_state.json" }, Directory.GetFiles(Folder(save)).Select(Path.GetFileName));
+        Assert.True((bool)JObject.Parse(File.ReadAllText(Game.StateFile(save)))["Repaired"]);
+    }
+
+    [Fact]
+    public void DamagedStateFileIsBackedUpAndSalvagedBeforeTheLoad()
+    {
+        string save = OldSave(("rv_state", "{\"Format\":2,\"Repaired\":true,\"Stage\":2,\"LastDriven\":90,\"Batt"));
+        Host.LoadMain(save);
+        Assert.True(RepairStateStore.GetRepaired());
+        Assert.Equal(90, RepairStateStore.GetLastDriven());
+        Assert.Single(Directory.GetFiles(Folder(save), "rv_state.broken-*.json"));
+    }
+
+    [Fact]
+    public void DamagedOldFileIsBackedUpAndRemovedBeforeTheLoad()
+    {
+        string save = OldSave(("rv_stage", "{oops"), ("rv_repaired", "false"));
+        Host.LoadMain(save);
+        Assert.Equal(0, RepairStateStore.GetStage());
+        Assert.False(File.Exists(Path.Combine(Folder(save), "rv_stage.json")));
+        Assert.Single(Directory.GetFiles(Folder(save), "rv_stage.broken-*.json"));
+    }
+}

@@ -27,8 +27,8 @@ namespace Il2CppScheduleOne.Persistence
     {
         public string LoadedGameFolderPath { get; set; }
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public void QueueLoadRequest(object request) { LastRequest = request; Loading?.Invoke(LoadedGameFolderPath); }
-        /// <summary>Stand-in only: the load itself (S1API reads its saveables from the folder).</summary>
+        public void QueueLoadRequest(object request) { LastRequest = request; Quests.Quest.Quests.Clear(); Loading?.Invoke(LoadedGameFolderPath); }
+        /// <summary>Stand-in only: the load itself (S1API reads its saveables from the folder); the last save's quests go.</summary>
         public static event Action<string> Loading;
         public object LastRequest;
     }

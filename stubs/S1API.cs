@@ -169,10 +169,11 @@ namespace S1API.Quests
             return quest;
         }
 
-        /// <summary>The open quest of this title: a completed or cancelled one is gone.</summary>
+        /// <summary>The open quest of this title: a completed or cancelled one, or one of another save, is gone.</summary>
         public static Quest GetQuestByName(string name)
         {
-            Quests.RemoveAll(q => q.S1Quest.State == Il2CppScheduleOne.Quests.EQuestState.Completed
+            Quests.RemoveAll(q => !Il2CppScheduleOne.Quests.Quest.Quests.Contains(q.S1Quest)
+                                  || q.S1Quest.State == Il2CppScheduleOne.Quests.EQuestState.Completed
                                   || q.S1Quest.State == Il2CppScheduleOne.Quests.EQuestState.Cancelled);
             return Quests.LastOrDefault(q => q.S1Quest.Title == name);
         }

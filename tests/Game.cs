@@ -1,6 +1,7 @@
 // Runs every test through the example host's path: one Core per process, as the loader keeps it.
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using MelonLoader;
 using RVRepairVan.Example;
 using Xunit;
@@ -19,6 +20,27 @@ internal static class Game
         Host.Frames(2);
         return save;
     }
+
+    /// <summary>A save folder holding these RepairSave files (name without .json, text), loaded.</summary>
+    internal static string Load(params (string name, string json)[] files)
+    {
+        string save = Host.NewSaveFolder("saved");
+        string folder = Path.GetDirectoryName(StateFile(save));
+        Directory.CreateDirectory(folder);
+        foreach (var (name, json) in files) File.WriteAllText(Path.Combine(folder, name + ".json"), json);
+        Host.LoadMain(save);
+        Host.Frames(2);
+        return save;
+    }
+
+    /// <summary>A loaded save with the RV repaired and the repair questline over.</summary>
+    internal static string Repaired(int upgrades = 0) =>
+        Load(("rv_state", "{\"Format\":2,\"Repaired\":true,\"Stage\":2,\"Upgrades\":" + upgrades + "}"));
+
+    /// <summary>Sets one of the mod's preferences, as an edit of the preferences file would.</summary>
+    internal static void Pref<T>(string field, T value) =>
+        ((MelonPreferences_Entry<T>)typeof(Config.RVRepairVanPreferences)
+            .GetField(field, BindingFlags.NonPublic | BindingFlags.Static).GetValue(null)).Value = value;
 
     internal static string StateFile(string save) => Path.Combine(save, "Modded", "Saveables", "RepairSave", "rv_state.json");
 

@@ -11,14 +11,6 @@ public class SaveTests
 {
     private static string Folder(string save) => Path.GetDirectoryName(Game.StateFile(save));
 
-    private static string OldSave(params (string name, string json)[] files)
-    {
-        string save = Host.NewSaveFolder("old");
-        Directory.CreateDirectory(Folder(save));
-        foreach (var (name, json) in files) File.WriteAllText(Path.Combine(Folder(save), name + ".json"), json);
-        return save;
-    }
-
     [Fact]
     public void FreshSaveWritesFormat2AndStoreValuesSurviveSaveAndLoad()
     {
@@ -41,8 +33,7 @@ public class SaveTests
     [Fact]
     public void OldPerFieldFilesMigrateAndGoOnTheNextSave()
     {
-        string save = OldSave(("rv_repaired", "true"), ("rv_stage", "2"), ("rv_last_driven", "55"));
-        Host.LoadMain(save);
+        string save = Game.Load(("rv_repaired", "true"), ("rv_stage", "2"), ("rv_last_driven", "55"));
         Assert.True(RepairStateStore.GetRepaired());
         Assert.Equal(2, RepairStateStore.GetStage());
         Assert.Equal(55, RepairStateStore.GetLastDriven());
@@ -54,8 +45,7 @@ public class SaveTests
     [Fact]
     public void DamagedStateFileIsBackedUpAndSalvagedBeforeTheLoad()
     {
-        string save = OldSave(("rv_state", "{\"Format\":2,\"Repaired\":true,\"Stage\":2,\"LastDriven\":90,\"Batt"));
-        Host.LoadMain(save);
+        string save = Game.Load(("rv_state", "{\"Format\":2,\"Repaired\":true,\"Stage\":2,\"LastDriven\":90,\"Batt"));
         Assert.True(RepairStateStore.GetRepaired());
         Assert.Equal(90, RepairStateStore.GetLastDriven());
         Assert.Single(Directory.GetFiles(Folder(save), "rv_state.broken-*.json"));
@@ -64,8 +54,7 @@ public class SaveTests
     [Fact]
     public void DamagedOldFileIsBackedUpAndRemovedBeforeTheLoad()
     {
-        string save = OldSave(("rv_stage", "{oops"), ("rv_repaired", "false"));
-        Host.LoadMain(save);
+        string save = Game.Load(("rv_stage", "{oops"), ("rv_repaired", "false"));
         Assert.Equal(0, RepairStateStore.GetStage());
         Assert.False(File.Exists(Path.Combine(Folder(save), "rv_stage.json")));
         Assert.Single(Directory.GetFiles(Folder(save), "rv_stage.broken-*.json"));

@@ -55,6 +55,7 @@ public sealed class Core : MelonMod
         InMainScene = sceneName == MainScene;
         Log.Msg($"[Scene] '{sceneName}' loaded (generation {SceneGeneration}).");
         if (!InMainScene) return;
+        NetworkBus.Hello();
         MelonCoroutines.Start(ScheduleMaintenance.Watch(SceneGeneration));
         if (RVRepairVanPreferences.QuestMode == "Simple")
             MelonCoroutines.Start(BuildOutQuest.CancelLeftoverCoroutine());

@@ -2,7 +2,9 @@
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using Il2CppFishNet;
 using MelonLoader;
+using RVRepairVan.Net;
 using RVRepairVan.Example;
 using Xunit;
 
@@ -41,6 +43,22 @@ internal static class Game
     internal static void Pref<T>(string field, T value) =>
         ((MelonPreferences_Entry<T>)typeof(Config.RVRepairVanPreferences)
             .GetField(field, BindingFlags.NonPublic | BindingFlags.Static).GetValue(null)).Value = value;
+
+    /// <summary>This process plays a joiner of an online game.</summary>
+    internal static void AsJoiner() { InstanceFinder.IsServer = false; InstanceFinder.IsClient = true; }
+
+    internal static void Offline() { InstanceFinder.IsServer = true; InstanceFinder.IsClient = true; InstanceFinder.ClientCount = 1; }
+
+    /// <summary>The host's answer to the joiner's last paid request (null = the request was sent).</summary>
+    internal static void Answer(string refusal, bool refuse)
+    {
+        Assert.Null(refusal);
+        var sent = Broadcasts.Sent.Last();
+        Assert.True(sent.ToServer);
+        Assert.True(RvMsg.TryDecode(sent.Bytes, out RvMsg request));
+        Broadcasts.Deliver(sent.Channel, new RvMsg(RvOp.PayAnswer, 0, request.B, refuse ? 1 : 0, 0).Encode());
+        Host.Frames(1);
+    }
 
     internal static string StateFile(string save) => Path.Combine(save, "Modded", "Saveables", "RepairSave", "rv_state.json");
 

@@ -45,7 +45,22 @@ internal static class Game
             .GetField(field, BindingFlags.NonPublic | BindingFlags.Static).GetValue(null)).Value = value;
 
     /// <summary>This process plays a joiner of an online game.</summary>
-    internal static void AsJoiner() { InstanceFinder.IsServer = false; InstanceFinder.IsClient = true; }
+    internal static void AsJoiner() { _carried = System.Math.Max(_carried, Broadcasts.Sent.Count); InstanceFinder.IsServer = false; InstanceFinder.IsClient = true; }
+
+    /// <summary>The in-process transport: hands every message sent since the last call to the other side, a frame each.</summary>
+    internal static void Carry()
+    {
+        for (int i = _carried; i < Broadcasts.Sent.Count; i++)
+        {
+            var m = Broadcasts.Sent[i];
+            if (m.ToServer) { InstanceFinder.IsServer = true; InstanceFinder.ClientCount = 2; } else AsJoiner();
+            Broadcasts.Deliver(m.Channel, m.Bytes);
+            Host.Frames(1);
+        }
+        _carried = Broadcasts.Sent.Count;
+    }
+
+    private static int _carried;
 
     internal static void Offline() { InstanceFinder.IsServer = true; InstanceFinder.IsClient = true; InstanceFinder.ClientCount = 1; }
 

@@ -14,6 +14,7 @@ public class PreferencesTests
 {
     private static void StartWith(string lines)
     {
+        RVRepairVan.Example.Host.Start();
         Directory.CreateDirectory(Path.GetDirectoryName(MelonPreferences.DefaultFile));
         File.WriteAllText(MelonPreferences.DefaultFile, "[RVRepairVan]\n" + lines);
         RVRepairVanPreferences.Init();

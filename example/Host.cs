@@ -59,7 +59,9 @@ public static class Host
         model.SetParent(rv.transform, false);
         var inner = new GameObject("rv").transform;
         inner.SetParent(model, false);
-        new GameObject("Main").transform.SetParent(inner, false);
+        var main = new GameObject("Main");
+        main.transform.SetParent(inner, false);
+        main.AddComponent<MeshRenderer>().sharedMaterials = new[] { new Material(Shader.Find("Lit")) { name = "rv_Main mat" } };
 
         var marco = new GameObject("Marco").AddComponent<Marco>();
         marco.ID = "marco_baron";

@@ -1,0 +1,26 @@
+using RVRepairVan.Base;
+using RVRepairVan.Example;
+using RVRepairVan.Managers;
+using RVRepairVan.Persistence;
+using UnityEngine;
+using Xunit;
+
+namespace RVRepairVan.Tests;
+
+public class PaintTests
+{
+    private static Color Body => RVManager.Model.Find("rv/Main").GetComponent<MeshRenderer>().sharedMaterials[0].color;
+
+    [Fact]
+    public void PaintShowsOnTheShellAndComesBackAfterALoad()
+    {
+        string save = Game.Repaired();
+        RvPaint.HostSet("FF0000,classic", "test");
+        Assert.Equal(new Color(1f, 0f, 0f, 1f), Body);
+        Host.Save();
+        Host.LoadMain(save);
+        Host.Frames(2);
+        Assert.Equal("FF0000,classic", RepairStateStore.GetPaint());
+        Assert.Equal(new Color(1f, 0f, 0f, 1f), Body);
+    }
+}

@@ -63,6 +63,8 @@ public static class Host
         main.transform.SetParent(inner, false);
         main.AddComponent<MeshRenderer>().sharedMaterials = new[] { new Material(Shader.Find("Lit")) { name = "rv_Main mat" } };
 
+        new GameObject("SaveIntercom").AddComponent<SavePoint>();
+
         var marco = new GameObject("Marco").AddComponent<Marco>();
         marco.ID = "marco_baron";
         marco.transform.position = new Vector3(-5f, 0f, 3f);

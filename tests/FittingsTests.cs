@@ -7,7 +7,7 @@ using Xunit;
 
 namespace RVRepairVan.Tests;
 
-public class PaintTests
+public class FittingsTests
 {
     private static Color Body => RVManager.Model.Find("rv/Main").GetComponent<MeshRenderer>().sharedMaterials[0].color;
 
@@ -22,5 +22,16 @@ public class PaintTests
         Host.Frames(2);
         Assert.Equal("FF0000,classic", RepairStateStore.GetPaint());
         Assert.Equal(new Color(1f, 0f, 0f, 1f), Body);
+    }
+
+    [Fact]
+    public void SaveIntercomInsideTheRvSavesTheGame()
+    {
+        string save = Game.Repaired();
+        var intercom = RVManager.Model.Find("rv/Main").GetComponentInChildren<Il2CppScheduleOne.Persistence.SavePoint>(true);
+        Assert.NotNull(intercom);
+        RepairStateStore.SetLastDriven(4242);
+        intercom.Save();
+        Assert.Contains("4242", System.IO.File.ReadAllText(Game.StateFile(save)));
     }
 }

@@ -34,4 +34,15 @@ public class FittingsTests
         intercom.Save();
         Assert.Contains("4242", System.IO.File.ReadAllText(Game.StateFile(save)));
     }
+
+    [Fact]
+    public void PropsArePlacedInTheRepairedRvAfterASceneLoad()
+    {
+        Game.Fresh();
+        Assert.Null(RVManager.Model.Find("rv/Main/RVRepairVan_EasterEggs"));
+        Game.Repaired();
+        Transform props = RVManager.Model.Find("rv/Main/RVRepairVan_EasterEggs");
+        Assert.NotNull(props);
+        Assert.True(props.childCount > 0);
+    }
 }

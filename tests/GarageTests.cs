@@ -105,5 +105,6 @@ public class GarageTests
         marco.RecoverVehicle(rv);
         Assert.Null(RvMobile.Chassis);
         Assert.False(RepairSave.Instance.Away);
+        Player.Local = null;
     }
 }

@@ -36,6 +36,24 @@ public class NetTests
     }
 
     [Fact]
+    public void JoinerRecoveryAsksTheHostToSendTheRvHome()
+    {
+        Game.Repaired((int)RvUpgrade.Engine);
+        Assert.True(RvMobile.TakeOut());
+        Player.Local = new GameObject("Player").AddComponent<Player>();
+        Player.Local.LastDrivenVehicle = RvMobile.Chassis;
+        try
+        {
+            Game.AsJoiner();
+            Object.FindObjectOfType<Il2CppScheduleOne.NPCs.CharacterClasses.Marco>().RecoverVehicle(RvMobile.Chassis);
+            Assert.NotNull(RvMobile.Chassis);
+            Game.Carry();
+            Assert.Null(RvMobile.Chassis);
+        }
+        finally { Game.Offline(); Player.Local = null; }
+    }
+
+    [Fact]
     public void OfflineNothingIsSent()
     {
         Game.Repaired((int)RvUpgrade.Engine);

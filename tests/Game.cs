@@ -4,7 +4,6 @@ using System.Linq;
 using System.Reflection;
 using Il2CppFishNet;
 using MelonLoader;
-using RVRepairVan.Net;
 using RVRepairVan.Example;
 using Xunit;
 
@@ -63,17 +62,6 @@ internal static class Game
     private static int _carried;
 
     internal static void Offline() { InstanceFinder.IsServer = true; InstanceFinder.IsClient = true; InstanceFinder.ClientCount = 1; }
-
-    /// <summary>The host's answer to the joiner's last paid request (null = the request was sent).</summary>
-    internal static void Answer(string refusal, bool refuse)
-    {
-        Assert.Null(refusal);
-        var sent = Broadcasts.Sent.Last();
-        Assert.True(sent.ToServer);
-        Assert.True(RvMsg.TryDecode(sent.Bytes, out RvMsg request));
-        Broadcasts.Deliver(sent.Channel, new RvMsg(RvOp.PayAnswer, 0, request.B, refuse ? 1 : 0, 0).Encode());
-        Host.Frames(1);
-    }
 
     internal static string StateFile(string save) => Path.Combine(save, "Modded", "Saveables", "RepairSave", "rv_state.json");
 

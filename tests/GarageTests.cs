@@ -83,10 +83,16 @@ public class GarageTests
             Assert.Equal(100, Cash.cashBalance);
 
             Cash.cashBalance = 10000;
-            Game.Answer(RvUpgrades.HostGrant(RvUpgrade.Engine), refuse: true);
+            RepairStateStore.SetUpgrades((int)RvUpgrade.Engine);
+            Assert.Null(RvUpgrades.HostGrant(RvUpgrade.Engine));
+            Game.Carry();
             Assert.Equal(10000, Cash.cashBalance);
-            Game.Answer(RvUpgrades.HostGrant(RvUpgrade.Engine), refuse: false);
+            RepairStateStore.SetUpgrades(0);
+            Game.AsJoiner();
+            Assert.Null(RvUpgrades.HostGrant(RvUpgrade.Engine));
+            Game.Carry();
             Assert.Equal(10000 - RvUpgrades.Price(RvUpgrade.Engine), Cash.cashBalance);
+            Assert.True(RvUpgrades.Owned(RvUpgrade.Engine));
         }
         finally { Game.Offline(); }
     }

@@ -61,13 +61,41 @@ public static class Host
         inner.SetParent(model, false);
         var main = new GameObject("Main");
         main.transform.SetParent(inner, false);
-        main.AddComponent<MeshRenderer>().sharedMaterials = new[] { new Material(Shader.Find("Lit")) { name = "rv_Main mat" } };
+        var body = new Material(Shader.Find("Lit")) { name = "rv_Main mat" };
+        body.SetTexture("_BaseMap", Striped(16));
+        main.AddComponent<MeshRenderer>().sharedMaterials = new[] { body };
+        main.AddComponent<MeshFilter>().sharedMesh = new Mesh { name = "rv_Main" };
+
+        // The roof hatch: a lid propped open past upright (145 degrees) on the roof panel, drawn by the static batch.
+        var roof = new GameObject("RoofPanel").transform;
+        roof.SetParent(main.transform, false);
+        roof.localPosition = new Vector3(0f, 0f, 2.5f);
+        roof.gameObject.AddComponent<BoxCollider>().size = new Vector3(2.4f, 6f, 0.05f);
+        var hatch = new GameObject("Hatch");
+        hatch.transform.SetParent(roof, false);
+        hatch.transform.localRotation = Quaternion.Euler(-35f, 0f, 0f);
+        hatch.AddComponent<BoxCollider>().size = new Vector3(0.6f, 0.8f, 0.04f);
+        hatch.AddComponent<MeshFilter>().sharedMesh = new Mesh { name = "Hatch" };
+        var lid = hatch.AddComponent<MeshRenderer>();
+        lid.sharedMaterials = new[] { new Material(Shader.Find("Lit")) { name = "rv_Hatch mat" } };
+        lid.isPartOfStaticBatch = true;
 
         new GameObject("SaveIntercom").AddComponent<SavePoint>();
 
         var marco = new GameObject("Marco").AddComponent<Marco>();
         marco.ID = "marco_baron";
         marco.transform.position = new Vector3(-5f, 0f, 3f);
+    }
+
+    /// <summary>The shell's texture: grey, with a green stripe across its middle half.</summary>
+    private static Texture2D Striped(int size)
+    {
+        var pixels = new Color32[size * size];
+        for (int i = 0; i < pixels.Length; i++)
+            pixels[i] = i / size >= size / 4 && i / size < size * 3 / 4 ? new Color32(40, 160, 40, 255) : new Color32(128, 128, 128, 255);
+        var texture = new Texture2D(size, size) { name = "rv_Main" };
+        texture.SetPixels32(pixels);
+        return texture;
     }
 
     /// <summary>Runs frames as the engine does: fixed step, update, coroutines, late update.</summary>

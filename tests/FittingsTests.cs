@@ -1,3 +1,4 @@
+using Il2CppScheduleOne.Interaction;
 using RVRepairVan.Base;
 using RVRepairVan.Example;
 using RVRepairVan.Managers;
@@ -44,5 +45,43 @@ public class FittingsTests
         Transform props = RVManager.Model.Find("rv/Main/RVRepairVan_EasterEggs");
         Assert.NotNull(props);
         Assert.True(props.childCount > 0);
+    }
+
+    [Fact]
+    public void HatchSwingsShutAndOpenOnUseAndShutsWhenDrivingStarts()
+    {
+        Game.Repaired((int)RvUpgrade.Engine);
+        Transform lid = RVManager.Model.Find("rv/Main/RoofPanel/Hatch");
+        var prompt = RVManager.Model.Find("rv/Main/RVRepairVan_HatchPrompt").GetComponent<InteractableObject>();
+        Quaternion propped = lid.localRotation;
+        Assert.True(lid.GetComponent<MeshRenderer>().forceRenderingOff);
+
+        prompt.StartInteract();
+        Host.Frames(40);
+        Assert.False(RvHatch.IsOpen);
+        Assert.Equal(145f, Quaternion.Angle(propped, lid.localRotation), 1);
+        prompt.StartInteract();
+        Host.Frames(40);
+        Assert.Equal(0f, Quaternion.Angle(propped, lid.localRotation), 1);
+
+        Assert.True(RvMobile.TakeOut());
+        RvMobile.Chassis.LocalPlayerIsDriver = true;
+        Host.Frames(1);
+        Assert.False(RvHatch.IsOpen);
+        RvMobile.Chassis.OnLocalPlayerExit();
+        Host.Frames(1);
+        Assert.True(RvHatch.IsOpen);
+    }
+
+    [Fact]
+    public void StripesMaskIsMadeFromTheShellTexture()
+    {
+        Game.Repaired();
+        var layer = RVManager.Model.Find("rv/Main/" + RvStripes.MaterialName).GetComponent<MeshRenderer>();
+        var mask = (Texture2D)layer.sharedMaterials[0].GetTexture("_BaseMap");
+        var pixels = mask.GetPixels32();
+        Assert.Equal(0, pixels[0].a);
+        Assert.Equal(255, pixels[8 * 16 + 3].a);
+        Assert.Equal(0, pixels[15 * 16 + 3].a);
     }
 }

@@ -7,6 +7,7 @@ using Il2CppScheduleOne.GameTime;
 using Il2CppScheduleOne.Money;
 using Il2CppScheduleOne.NPCs.CharacterClasses;
 using Il2CppScheduleOne.Persistence;
+using Il2CppScheduleOne.PlayerScripts;
 using Il2CppScheduleOne.Property;
 using Il2CppScheduleOne.Vehicles;
 using MelonLoader;
@@ -64,7 +65,9 @@ public static class Host
         var body = new Material(Shader.Find("Lit")) { name = "rv_Main mat" };
         body.SetTexture("_BaseMap", Striped(16));
         main.AddComponent<MeshRenderer>().sharedMaterials = new[] { body };
-        main.AddComponent<MeshFilter>().sharedMesh = new Mesh { name = "rv_Main" };
+        // The shell's mesh, 2.4 m wide, 6 m long and 2.6 m tall; rv/Main's z points up.
+        main.transform.localRotation = Quaternion.Euler(-90f, 0f, 0f);
+        main.AddComponent<MeshFilter>().sharedMesh = new Mesh { name = "rv_Main", bounds = new Bounds(new Vector3(0f, 0f, 1.3f), new Vector3(2.4f, 6f, 2.6f)) };
 
         // The roof hatch: a lid propped open past upright (145 degrees) on the roof panel, drawn by the static batch.
         var roof = new GameObject("RoofPanel").transform;
@@ -98,7 +101,7 @@ public static class Host
         return texture;
     }
 
-    /// <summary>Runs frames as the engine does: fixed step, update, coroutines, late update.</summary>
+    /// <summary>Runs frames as the engine does: fixed step, update (the local player's movement first), coroutines, late update.</summary>
     public static void Frames(int count, int gameMinutesPerFrame = 0)
     {
         for (int i = 0; i < count; i++)
@@ -108,6 +111,7 @@ public static class Host
             Time.frameCount++;
             if (TimeManager.Instance != null) TimeManager.Instance.TotalMinutes += gameMinutesPerFrame;
             Mod.OnFixedUpdate();
+            if (PlayerMovement.Instance != null) PlayerMovement.Instance.Update();
             Mod.OnUpdate();
             MelonCoroutines.Tick();
             Mod.OnLateUpdate();

@@ -1,3 +1,4 @@
+using Il2CppScheduleOne.PlayerScripts;
 using Il2CppScheduleOne.UI;
 using RVRepairVan.Api;
 using RVRepairVan.Base;
@@ -54,5 +55,32 @@ public class DriveTests
         Assert.True(RvMobile.TakeOut());
         new GameObject("Arrest").AddComponent<ArrestNoticeScreen>().Open();
         Assert.Null(RvMobile.Chassis);
+    }
+
+    [Fact]
+    public void RiderStandingInsideMovesAndTurnsWithTheRv()
+    {
+        Game.Repaired((int)RvUpgrade.Engine);
+        Assert.True(RvMobile.TakeOut());
+        Vector3 seat = RVManager.Model.TransformPoint(new Vector3(0.5f, 1f, 0f));
+        var rider = Game.Player(7, seat);
+        Player.Local = rider;
+        PlayerMovement.Instance = rider.gameObject.AddComponent<PlayerMovement>();
+        try
+        {
+            Host.Frames(1);
+            var chassis = RvMobile.Chassis.transform;
+            for (int i = 0; i < 10; i++)
+            {
+                chassis.SetPositionAndRotation(chassis.position + new Vector3(0.5f, 0f, 0f), Quaternion.Euler(0f, 9f, 0f) * chassis.rotation);
+                Host.Frames(1);
+            }
+            Assert.Equal(0f, Vector3.Distance(RVManager.Model.TransformPoint(new Vector3(0.5f, 1f, 0f)), rider.transform.position), 3);
+            Assert.Equal(90f, rider.transform.eulerAngles.y, 2);
+            rider.transform.position += new Vector3(0f, 0f, 50f);
+            Host.Frames(1);
+            Assert.False(RvRide.OnBoard);
+        }
+        finally { Game.Offline(); }
     }
 }

@@ -4,7 +4,9 @@ using System.Linq;
 using System.Reflection;
 using Il2CppFishNet;
 using MelonLoader;
+using Il2CppScheduleOne.PlayerScripts;
 using RVRepairVan.Example;
+using UnityEngine;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -61,7 +63,25 @@ internal static class Game
 
     private static int _carried;
 
-    internal static void Offline() { InstanceFinder.IsServer = true; InstanceFinder.IsClient = true; InstanceFinder.ClientCount = 1; }
+    /// <summary>A player in the game with this network id, standing at the point.</summary>
+    internal static Player Player(int id, Vector3 at)
+    {
+        var player = new GameObject("Player " + id).AddComponent<Player>();
+        player.NetworkObject = player.gameObject.AddComponent<Il2CppFishNet.Object.NetworkObject>();
+        player.NetworkObject.ObjectId = id;
+        player.transform.position = at;
+        Il2CppScheduleOne.PlayerScripts.Player.PlayerList.Add(player);
+        return player;
+    }
+
+    /// <summary>Back to a game of one, with the test's players gone.</summary>
+    internal static void Offline()
+    {
+        InstanceFinder.IsServer = true; InstanceFinder.IsClient = true; InstanceFinder.ClientCount = 1;
+        Il2CppScheduleOne.PlayerScripts.Player.Local = null;
+        Il2CppScheduleOne.PlayerScripts.Player.PlayerList.Clear();
+        PlayerMovement.Instance = null;
+    }
 
     internal static string StateFile(string save) => Path.Combine(save, "Modded", "Saveables", "RepairSave", "rv_state.json");
 

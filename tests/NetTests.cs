@@ -1,7 +1,10 @@
 using Il2CppFishNet;
+using Il2CppScheduleOne.Interaction;
 using Il2CppScheduleOne.ItemFramework;
 using Il2CppScheduleOne.PlayerScripts;
 using RVRepairVan.Base;
+using RVRepairVan.Example;
+using RVRepairVan.Managers;
 using RVRepairVan.Net;
 using RVRepairVan.Persistence;
 using UnityEngine;
@@ -50,7 +53,7 @@ public class NetTests
             Game.Carry();
             Assert.Null(RvMobile.Chassis);
         }
-        finally { Game.Offline(); Player.Local = null; }
+        finally { Game.Offline(); }
     }
 
     [Fact]
@@ -61,5 +64,102 @@ public class NetTests
         Assert.True(RvMobile.TakeOut());
         RvMobile.HostSendHome("test");
         Assert.Equal(before, Broadcasts.Sent.Count);
+    }
+
+    private static RvMsg Last => RvMsg.TryDecode(Broadcasts.Sent[^1].Bytes, out RvMsg m) ? m : default;
+
+    /// <summary>This process plays the host of a game with a joiner.</summary>
+    private static void AsHost() { InstanceFinder.IsServer = true; InstanceFinder.ClientCount = 2; }
+
+    private static void UseHatch() => RVManager.Model.Find("rv/Main/RVRepairVan_HatchPrompt").GetComponent<InteractableObject>().StartInteract();
+
+    [Fact]
+    public void JoinersHatchRequestMovesTheHostsHatchAndTheHostsHatchReachesJoiners()
+    {
+        Game.Repaired();
+        try
+        {
+            Game.AsJoiner();
+            UseHatch();
+            Assert.Equal((RvOp.HatchRequest, 0, true), (Last.Op, Last.A, Broadcasts.Sent[^1].ToServer));
+
+            AsHost();
+            Game.Repaired(); // the host's own scene, its hatch open
+            Game.Carry();
+            Assert.False(RvHatch.IsOpen);
+            Assert.Equal((RvOp.HatchSync, 0, false), (Last.Op, Last.A, Broadcasts.Sent[^1].ToServer));
+
+            AsHost();
+            Game.Repaired();
+            UseHatch();
+            Game.Repaired(); // the joiner's own scene, its hatch open
+            Game.Carry();
+            Assert.False(RvHatch.IsOpen);
+        }
+        finally { Game.Offline(); }
+    }
+
+    [Fact]
+    public void PaintSetOnTheHostShowsOnAJoinerWithoutItStoringIt()
+    {
+        Game.Repaired();
+        try
+        {
+            AsHost();
+            RvPaint.HostSet("FF0000,classic", "test");
+            Game.Repaired(); // the joiner's own scene, stock paint
+            Game.Carry();
+            Assert.Equal(new Color(1f, 0f, 0f, 1f), RVManager.Model.Find("rv/Main").GetComponent<MeshRenderer>().sharedMaterials[0].color);
+        }
+        finally { Game.Offline(); }
+    }
+
+    [Fact]
+    public void RidersPoseIsShownByOthersUntilClearedAndOwnEchoIsIgnored()
+    {
+        Game.Repaired((int)RvUpgrade.Engine);
+        Assert.True(RvMobile.TakeOut());
+        Transform chassis = RvMobile.Chassis.transform;
+        Vector3 seat = RVManager.Model.TransformPoint(new Vector3(0.5f, 1f, 0f));
+        Vector3 away = new Vector3(500f, 0f, 500f);
+        var rider = Game.Player(7, seat);
+        var other = Game.Player(8, away);
+        var walk = rider.gameObject.AddComponent<PlayerMovement>();
+        void Play(Player who) { Player.Local = who; PlayerMovement.Instance = who == rider ? walk : null; }
+        try
+        {
+            Game.AsJoiner();
+            Play(rider);
+            Host.Frames(1);
+            Assert.Equal((RvOp.RiderPose, 7, true), (Last.Op, Last.A, Broadcasts.Sent[^1].ToServer));
+
+            Play(other);
+            rider.transform.position = away;
+            Game.Carry();
+            Assert.Equal(0f, Vector3.Distance(seat, rider.transform.position), 2);
+            chassis.position += new Vector3(10f, 0f, 0f);
+            Host.Frames(1);
+            Assert.Equal(0f, Vector3.Distance(seat + new Vector3(10f, 0f, 0f), rider.transform.position), 2);
+
+            Play(rider);
+            rider.transform.position = away;
+            Host.Frames(1); // off the RV: the rider's clear
+            Assert.Equal((RvOp.RiderPose, -1, true), (Last.Op, Last.B, Broadcasts.Sent[^1].ToServer));
+            Play(other);
+            Game.Carry();
+            rider.transform.position = away;
+            Host.Frames(1);
+            Assert.Equal(away, rider.transform.position);
+
+            Play(rider);
+            rider.transform.position = seat + new Vector3(10f, 0f, 0f);
+            Host.Frames(10);
+            Game.Carry(); // the rider's own pose, echoed
+            Play(null);
+            rider.transform.position = away;
+            Host.Frames(1);
+            Assert.Equal(away, rider.transform.position);
+        }
+        finally { Game.Offline(); }
     }
 }

@@ -83,6 +83,17 @@ public static class Host
         lid.sharedMaterials = new[] { new Material(Shader.Find("Lit")) { name = "rv_Hatch mat" } };
         lid.isPartOfStaticBatch = true;
 
+        // The tyres, a metre across, at the corners under the body.
+        foreach (var (x, z) in new[] { (-1f, 2.2f), (1f, 2.2f), (-1f, -2.2f), (1f, -2.2f) })
+        {
+            var tyre = new GameObject("Wheel" + (z > 0 ? "F" : "R") + (x < 0 ? "L" : "R"));
+            tyre.transform.SetParent(inner, false);
+            tyre.transform.localPosition = new Vector3(x, 0.5f, z);
+            tyre.AddComponent<MeshFilter>().sharedMesh = new Mesh { name = "Tyre", bounds = new Bounds(Vector3.zero, new Vector3(0.3f, 1f, 1f)) };
+            tyre.AddComponent<MeshRenderer>();
+        }
+        rv.gameObject.AddComponent<Il2CppScheduleOne.Map.POI>();
+
         new GameObject("SaveIntercom").AddComponent<SavePoint>();
 
         var marco = new GameObject("Marco").AddComponent<Marco>();

@@ -58,6 +58,7 @@ namespace Il2CppScheduleOne.Vehicles
             v.VehicleName = code;
             v.Rb = go.AddComponent<Rigidbody>();
             v.Rb.isKinematic = true;
+            v.POI = go.AddComponent<Map.POI>();
             var body = GameObject.CreatePrimitive(PrimitiveType.Cube);
             body.name = "Body";
             body.transform.SetParent(go.transform, false);

@@ -83,4 +83,34 @@ public class DriveTests
         }
         finally { Game.Offline(); }
     }
+
+    [Fact]
+    public void DrivingSteersAndRollsTheTyresAndTheMarkerGoesWithTheChassis()
+    {
+        Game.Repaired((int)RvUpgrade.Engine);
+        var parked = RVManager.Root.GetComponent<Il2CppScheduleOne.Map.POI>();
+        Assert.True(RvMobile.TakeOut());
+        var chassis = RvMobile.Chassis;
+        Transform tyre = RVManager.Model.Find("rv/WheelFL");
+        chassis.LocalPlayerIsDriver = true;
+        chassis.Speed_Kmh = 40f;
+        foreach (var wheel in chassis.GetComponentsInChildren<WheelCollider>(true))
+            if (wheel.name.StartsWith("WheelF")) wheel.steerAngle = 20f;
+        Host.Frames(2);
+        Assert.Equal(25f, chassis.MaxSteerAngle, 2);
+        Assert.Equal(20f, (Quaternion.Inverse(chassis.transform.rotation) * tyre.rotation).eulerAngles.y, 1);
+        Assert.True(chassis.POI.enabled);
+        Assert.Equal("RV", chassis.POI.MainText);
+        Assert.False(parked.enabled);
+
+        chassis.OnLocalPlayerExit();
+        foreach (var wheel in chassis.GetComponentsInChildren<WheelCollider>(true)) wheel.steerAngle = 0f;
+        Host.Frames(1);
+        chassis.transform.position += chassis.transform.forward * (Mathf.PI * 0.25f);
+        Host.Frames(1);
+        Assert.Equal(90f, Quaternion.Angle(chassis.transform.rotation, tyre.rotation), 1);
+        Assert.True(parked.enabled);
+        Assert.True(RvRepairVanApi.SendHome("test"));
+        Assert.False(chassis.POI.enabled);
+    }
 }

@@ -296,8 +296,13 @@ namespace Il2CppScheduleOne.StationFramework
         public float AngleFromUpToPour = 90f;
         public float NormalizedLiquidLevel;
 
+        /// <summary>Pours while the pour point leans further from world up than the pour angle.</summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public virtual void UpdatePouring() { }
+        public virtual void UpdatePouring()
+        {
+            if (PourPoint != null && Vector3.Angle(Vector3.up, PourPoint.forward) > AngleFromUpToPour)
+                NormalizedLiquidLevel = Math.Max(0f, NormalizedLiquidLevel - Time.deltaTime);
+        }
     }
 }
 

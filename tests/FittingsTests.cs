@@ -37,7 +37,7 @@ public class FittingsTests
     }
 
     [Fact]
-    public void PropsArePlacedInTheRepairedRvAfterASceneLoad()
+    public void PropsArePlacedInTheRepairedRvAfterASceneLoadAndGoneAfterTheReset()
     {
         Game.Fresh();
         Assert.Null(RVManager.Model.Find("rv/Main/RVRepairVan_EasterEggs"));
@@ -45,6 +45,8 @@ public class FittingsTests
         Transform props = RVManager.Model.Find("rv/Main/RVRepairVan_EasterEggs");
         Assert.NotNull(props);
         Assert.True(props.childCount > 0);
+        Game.Fresh();
+        Assert.Null(RVManager.Model.Find("rv/Main/RVRepairVan_EasterEggs"));
     }
 
     [Fact]

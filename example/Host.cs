@@ -1,7 +1,7 @@
 // The example host: does MelonLoader's part for the mod and no more - creates Core, applies the
 // mod's Harmony patches, calls it at start, on a scene load and on every frame. The scene it
-// loads is the least the mod looks for: the RV property with its model, Marco and the game's
-// managers.
+// loads is the least the mod looks for: the RV property with its map marker and its model (shell,
+// roof hatch, tyres), a save intercom, Marco and the game's managers.
 using System.IO;
 using Il2CppScheduleOne.GameTime;
 using Il2CppScheduleOne.Money;

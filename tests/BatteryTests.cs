@@ -1,10 +1,7 @@
 using Il2CppScheduleOne.GameTime;
-using Il2CppScheduleOne.ItemFramework;
-using Il2CppScheduleOne.PlayerScripts;
 using RVRepairVan.Api;
 using RVRepairVan.Base;
 using RVRepairVan.Persistence;
-using UnityEngine;
 using Xunit;
 
 namespace RVRepairVan.Tests;
@@ -32,9 +29,7 @@ public class BatteryTests
         Assert.True(RepairStateStore.GetBatteryDead());
         Assert.False(RvMobile.TakeOut());
 
-        var inventory = new GameObject("Inventory").AddComponent<PlayerInventory>();
-        PlayerInventory.Instance = inventory;
-        inventory.equippedSlot = new ItemSlot { ItemInstance = new ItemInstance { ID = "battery" } };
+        var inventory = Game.HoldBattery();
         RvMobile.RequestDrive();
         Assert.False(RepairStateStore.GetBatteryDead());
         Assert.Null(inventory.equippedSlot.ItemInstance);

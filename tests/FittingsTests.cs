@@ -1,4 +1,3 @@
-using Il2CppScheduleOne.Interaction;
 using RVRepairVan.Base;
 using RVRepairVan.Example;
 using RVRepairVan.Managers;
@@ -10,19 +9,17 @@ namespace RVRepairVan.Tests;
 
 public class FittingsTests
 {
-    private static Color Body => RVManager.Model.Find("rv/Main").GetComponent<MeshRenderer>().sharedMaterials[0].color;
-
     [Fact]
     public void PaintShowsOnTheShellAndComesBackAfterALoad()
     {
         string save = Game.Repaired();
         RvPaint.HostSet("FF0000,classic", "test");
-        Assert.Equal(new Color(1f, 0f, 0f, 1f), Body);
+        Assert.Equal(new Color(1f, 0f, 0f, 1f), Game.Body);
         Host.Save();
         Host.LoadMain(save);
         Host.Frames(2);
         Assert.Equal("FF0000,classic", RepairStateStore.GetPaint());
-        Assert.Equal(new Color(1f, 0f, 0f, 1f), Body);
+        Assert.Equal(new Color(1f, 0f, 0f, 1f), Game.Body);
     }
 
     [Fact]
@@ -54,15 +51,14 @@ public class FittingsTests
     {
         Game.Repaired((int)RvUpgrade.Engine);
         Transform lid = RVManager.Model.Find("rv/Main/RoofPanel/Hatch");
-        var prompt = RVManager.Model.Find("rv/Main/RVRepairVan_HatchPrompt").GetComponent<InteractableObject>();
         Quaternion propped = lid.localRotation;
         Assert.True(lid.GetComponent<MeshRenderer>().forceRenderingOff);
 
-        prompt.StartInteract();
+        Game.UseHatch();
         Host.Frames(40);
         Assert.False(RvHatch.IsOpen);
         Assert.Equal(145f, Quaternion.Angle(propped, lid.localRotation), 1);
-        prompt.StartInteract();
+        Game.UseHatch();
         Host.Frames(40);
         Assert.Equal(0f, Quaternion.Angle(propped, lid.localRotation), 1);
 

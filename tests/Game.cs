@@ -6,6 +6,7 @@ using Il2CppFishNet;
 using MelonLoader;
 using Il2CppScheduleOne.PlayerScripts;
 using RVRepairVan.Example;
+using RVRepairVan.Managers;
 using UnityEngine;
 using Xunit;
 
@@ -45,6 +46,9 @@ internal static class Game
         ((MelonPreferences_Entry<T>)typeof(Config.RVRepairVanPreferences)
             .GetField(field, BindingFlags.NonPublic | BindingFlags.Static).GetValue(null)).Value = value;
 
+    /// <summary>This process plays the host of a game with a joiner.</summary>
+    internal static void AsHost() { InstanceFinder.IsServer = true; InstanceFinder.ClientCount = 2; }
+
     /// <summary>This process plays a joiner of an online game.</summary>
     internal static void AsJoiner() { _carried = System.Math.Max(_carried, Broadcasts.Sent.Count); InstanceFinder.IsServer = false; InstanceFinder.IsClient = true; }
 
@@ -54,7 +58,7 @@ internal static class Game
         for (int i = _carried; i < Broadcasts.Sent.Count; i++)
         {
             var m = Broadcasts.Sent[i];
-            if (m.ToServer) { InstanceFinder.IsServer = true; InstanceFinder.ClientCount = 2; } else AsJoiner();
+            if (m.ToServer) AsHost(); else AsJoiner();
             Broadcasts.Deliver(m.Channel, m.Bytes);
             Host.Frames(1);
         }
@@ -82,6 +86,22 @@ internal static class Game
         Il2CppScheduleOne.PlayerScripts.Player.PlayerList.Clear();
         PlayerMovement.Instance = null;
     }
+
+    /// <summary>The local player holds a battery.</summary>
+    internal static PlayerInventory HoldBattery()
+    {
+        var inventory = new GameObject("Inventory").AddComponent<PlayerInventory>();
+        PlayerInventory.Instance = inventory;
+        inventory.equippedSlot = new Il2CppScheduleOne.ItemFramework.ItemSlot { ItemInstance = new Il2CppScheduleOne.ItemFramework.ItemInstance { ID = "battery" } };
+        return inventory;
+    }
+
+    /// <summary>The local player uses the RV's roof hatch prompt.</summary>
+    internal static void UseHatch() =>
+        RVManager.Model.Find("rv/Main/RVRepairVan_HatchPrompt").GetComponent<Il2CppScheduleOne.Interaction.InteractableObject>().StartInteract();
+
+    /// <summary>The colour on the RV shell's first material.</summary>
+    internal static Color Body => RVManager.Model.Find("rv/Main").GetComponent<MeshRenderer>().sharedMaterials[0].color;
 
     internal static string StateFile(string save) => Path.Combine(save, "Modded", "Saveables", "RepairSave", "rv_state.json");
 

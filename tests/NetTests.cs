@@ -1,6 +1,4 @@
 using Il2CppFishNet;
-using Il2CppScheduleOne.Interaction;
-using Il2CppScheduleOne.ItemFramework;
 using Il2CppScheduleOne.PlayerScripts;
 using RVRepairVan.Base;
 using RVRepairVan.Example;
@@ -27,9 +25,7 @@ public class NetTests
             Assert.False(InstanceFinder.IsServer);
             Assert.True(RvBattery.Dead);
 
-            var inventory = new GameObject("Inventory").AddComponent<PlayerInventory>();
-            PlayerInventory.Instance = inventory;
-            inventory.equippedSlot = new ItemSlot { ItemInstance = new ItemInstance { ID = "battery" } };
+            Game.HoldBattery();
             RvMobile.RequestDrive();
             Game.Carry();
             Assert.False(RepairStateStore.GetBatteryDead());
@@ -68,11 +64,6 @@ public class NetTests
 
     private static RvMsg Last => RvMsg.TryDecode(Broadcasts.Sent[^1].Bytes, out RvMsg m) ? m : default;
 
-    /// <summary>This process plays the host of a game with a joiner.</summary>
-    private static void AsHost() { InstanceFinder.IsServer = true; InstanceFinder.ClientCount = 2; }
-
-    private static void UseHatch() => RVManager.Model.Find("rv/Main/RVRepairVan_HatchPrompt").GetComponent<InteractableObject>().StartInteract();
-
     [Fact]
     public void JoinersHatchRequestMovesTheHostsHatchAndTheHostsHatchReachesJoiners()
     {
@@ -80,18 +71,18 @@ public class NetTests
         try
         {
             Game.AsJoiner();
-            UseHatch();
+            Game.UseHatch();
             Assert.Equal((RvOp.HatchRequest, 0, true), (Last.Op, Last.A, Broadcasts.Sent[^1].ToServer));
 
-            AsHost();
+            Game.AsHost();
             Game.Repaired(); // the host's own scene, its hatch open
             Game.Carry();
             Assert.False(RvHatch.IsOpen);
             Assert.Equal((RvOp.HatchSync, 0, false), (Last.Op, Last.A, Broadcasts.Sent[^1].ToServer));
 
-            AsHost();
+            Game.AsHost();
             Game.Repaired();
-            UseHatch();
+            Game.UseHatch();
             Game.Repaired(); // the joiner's own scene, its hatch open
             Game.Carry();
             Assert.False(RvHatch.IsOpen);
@@ -105,11 +96,11 @@ public class NetTests
         Game.Repaired();
         try
         {
-            AsHost();
+            Game.AsHost();
             RvPaint.HostSet("FF0000,classic", "test");
             Game.Repaired(); // the joiner's own scene, stock paint
             Game.Carry();
-            Assert.Equal(new Color(1f, 0f, 0f, 1f), RVManager.Model.Find("rv/Main").GetComponent<MeshRenderer>().sharedMaterials[0].color);
+            Assert.Equal(new Color(1f, 0f, 0f, 1f), Game.Body);
         }
         finally { Game.Offline(); }
     }

@@ -37,15 +37,18 @@ public class ApiTests
     }
 
     [Fact]
-    public void WarpOfTheRvIsReportedAndOfAnotherVehicleNot()
+    public void WarpOfTheRvIsReportedAndOfAnotherVehicleNotAndNamedInTheJump()
     {
         Game.Repaired((int)RvUpgrade.Engine);
         Assert.True(RvMobile.TakeOut());
+        Host.Frames(2);
         var other = Il2CppScheduleOne.Vehicles.VehicleManager.Instance.SpawnAndReturnVehicle("shitbox", Vector3.zero, Quaternion.identity, true);
         int before = MelonLogger.Lines.Count;
         other.SetTransform(new Vector3(5, 0, 5), Quaternion.identity);
         Assert.DoesNotContain(MelonLogger.Lines.Skip(before), l => l.Contains("[Warp]"));
         RvMobile.Chassis.SetTransform(new Vector3(9, 0, 9), Quaternion.identity);
         Assert.Contains(MelonLogger.Lines.Skip(before), l => l.Contains("[Warp] SetTransform"));
+        Host.Frames(1);
+        Assert.Contains(MelonLogger.Lines.Skip(before), l => l.Contains("[Cargo] the RV jumped") && l.Contains("after SetTransform"));
     }
 }

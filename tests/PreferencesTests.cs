@@ -36,6 +36,10 @@ public class PreferencesTests
             Assert.Equal(1234, RvRepairVanApi.EnginePrice);
             var workshop = BodyshopApi.Categories.First(c => c.Id == RvGarage.WorkshopCategory);
             Assert.Equal(777, workshop.Entries(null).First().Price);
+            string file = File.ReadAllText(MelonPreferences.DefaultFile);
+            Assert.Contains("PriceEngine", file);
+            Assert.DoesNotContain("PriceCrewQuarters", file);
+            Assert.DoesNotContain("PriceLoadingDock", file);
         }
         finally { File.Delete(MelonPreferences.DefaultFile); RVRepairVanPreferences.Init(); }
     }

@@ -45,9 +45,10 @@ public class SaveTests
     [Fact]
     public void DamagedStateFileIsBackedUpAndSalvagedBeforeTheLoad()
     {
-        string save = Game.Load(("rv_state", "{\"Format\":2,\"Repaired\":true,\"Stage\":2,\"LastDriven\":90,\"Batt"));
+        string save = Game.Load(("rv_state", "{\"Format\":2,\"Repaired\":true,\"Stage\":2,\"Tuning\":{\"Steer\":\"1.4\"},\"LastDriven\":90,\"Batt"));
         Assert.True(RepairStateStore.GetRepaired());
         Assert.Equal(90, RepairStateStore.GetLastDriven());
+        Assert.Equal("1.4", RepairStateStore.GetTuning()["Steer"]);
         Assert.Single(Directory.GetFiles(Folder(save), "rv_state.broken-*.json"));
     }
 

@@ -165,7 +165,7 @@ internal static class RvCargo
         // from its own position.
         if (rawVel.magnitude > MaxSpeed)
         {
-            Core.Log.Msg("[Cargo] the RV jumped " + (rawVel.magnitude * dt).ToString("F1") + " m in one frame - the cargo does not feel that.");
+            Core.Log.Msg("[Cargo] the RV jumped " + (rawVel.magnitude * dt).ToString("F1") + " m in one frame" + Patches.RvWarpProbe.Recent() + " - the cargo does not feel that.");
             _vel = _acc = Vector3.zero;
             _frameHave = false;
             return;

@@ -27,8 +27,6 @@ internal static class RvUpgrades
     {
         RvUpgrade.Engine => RVRepairVanPreferences.PriceEngine,
         RvUpgrade.WorkshopFloor => RVRepairVanPreferences.PriceWorkshopFloor,
-        RvUpgrade.CrewQuarters => RVRepairVanPreferences.PriceCrewQuarters,
-        RvUpgrade.LoadingDock => RVRepairVanPreferences.PriceLoadingDock,
         _ => 0,
     };
 

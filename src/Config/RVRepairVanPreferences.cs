@@ -18,8 +18,6 @@ internal static class RVRepairVanPreferences
     private static MelonPreferences_Entry<bool>? _battery;
     private static MelonPreferences_Entry<int>? _priceEngine;
     private static MelonPreferences_Entry<int>? _priceFloor;
-    private static MelonPreferences_Entry<int>? _priceCrew;
-    private static MelonPreferences_Entry<int>? _priceDock;
 
     internal static void Init()
     {
@@ -31,8 +29,6 @@ internal static class RVRepairVanPreferences
         _battery = _category.CreateEntry("BatteryBreakdowns", true, "Battery breakdowns", "The battery may go flat after the RV stands for days.");
         _priceEngine = _category.CreateEntry("PriceEngine", 5000, "Engine price");
         _priceFloor = _category.CreateEntry("PriceWorkshopFloor", 2500, "Workshop floor price");
-        _priceCrew = _category.CreateEntry("PriceCrewQuarters", 3000, "Crew quarters price");
-        _priceDock = _category.CreateEntry("PriceLoadingDock", 2000, "Loading dock price");
         _category.SaveToFile(false);
         Core.Log.Msg($"[Prefs] enabled={Enabled} questline={QuestlineEnabled} mode={QuestMode} upgrades={UpgradesEnabled} battery={BatteryBreakdowns}.");
     }
@@ -44,6 +40,4 @@ internal static class RVRepairVanPreferences
     internal static bool BatteryBreakdowns => _battery?.Value ?? true;
     internal static int PriceEngine => _priceEngine?.Value ?? 5000;
     internal static int PriceWorkshopFloor => _priceFloor?.Value ?? 2500;
-    internal static int PriceCrewQuarters => _priceCrew?.Value ?? 3000;
-    internal static int PriceLoadingDock => _priceDock?.Value ?? 2000;
 }

@@ -14,6 +14,7 @@ using HarmonyLib;
 using Il2CppScheduleOne.Persistence;
 using MelonLoader;
 using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
 using static RVRepairVan.Persistence.RepairSave;
 
 namespace RVRepairVan.Persistence
@@ -157,14 +158,16 @@ namespace RVRepairVan.Persistence
                     while (reader.Read())
                     {
                         if (reader.TokenType == JsonToken.PropertyName) { property = (string)reader.Value; continue; }
-                        // Tokens that carry no value are skipped without clearing the pending
-                        // name. These are object and array starts and ends and JSON null. A value
-                        // seen before any name is skipped too.
-                        if (property == null || reader.Value == null) continue;
+                        // An object that is a property's value (the Tuning map) is read whole as
+                        // one value. Other tokens that carry no value are skipped without clearing
+                        // the pending name. These are array starts and ends, object ends and JSON
+                        // null. A value seen before any name is skipped too.
+                        object value = property != null && reader.TokenType == JsonToken.StartObject ? JObject.Load(reader) : reader.Value;
+                        if (property == null || value == null) continue;
                         // Only values that Apply accepts are counted. For example,
                         // {"Stage":3,"Foo":1,"Samples":"x"} gives found = 1, because Foo is
                         // unknown and "x" does not convert to an int.
-                        if (Apply(state, property, reader.Value)) found++;
+                        if (Apply(state, property, value)) found++;
                         // A name is used for one value only, whether or not Apply took it.
                         property = null;
                     }
@@ -209,6 +212,7 @@ namespace RVRepairVan.Persistence
                     // A non-string value is kept as its text, so a number 7 becomes "7".
                     case "Paint": s.Paint = Convert.ToString(v) ?? ""; return true;
                     case "Paint2": s.Paint2 = Convert.ToString(v) ?? ""; return true;
+                    case "Tuning": s.Tuning = ((JObject)v).ToObject<Dictionary<string, string>>(); return true;
                     default: return false;
                 }
             }

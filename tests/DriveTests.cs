@@ -42,6 +42,23 @@ public class DriveTests
         Assert.NotNull(RvMobile.Chassis);
         Assert.Equal(new Vector3(100f, 0f, -40f), RvMobile.Chassis.transform.position);
         Assert.Equal(90f, RvMobile.Chassis.transform.rotation.eulerAngles.y, 2);
+        Assert.Equal(0f, Vector3.Distance(new Vector3(100f, 0f, -40f), RVManager.Model.position), 3);
+        Assert.Equal(0f, Quaternion.Angle(RvMobile.Chassis.transform.rotation, RVManager.Model.rotation), 2);
+        Assert.True(Vector3.Distance(RVManager.Model.position, RVManager.Model.Find("rv/WheelFL").position) < 5f);
+    }
+
+    [Fact]
+    public void OnASecondTripThePropertyMarkerIsOffWhileDriving()
+    {
+        Game.Repaired((int)RvUpgrade.Engine);
+        var parked = RVManager.Root.GetComponent<Il2CppScheduleOne.Map.POI>();
+        Assert.True(RvMobile.TakeOut());
+        Assert.True(RvRepairVanApi.SendHome("first trip"));
+        Assert.True(RvMobile.TakeOut());
+        RvMobile.Chassis.LocalPlayerIsDriver = true;
+        Host.Frames(1);
+        Assert.True(RvMobile.Chassis.POI.enabled);
+        Assert.False(parked.enabled);
     }
 
     [Fact]

@@ -129,7 +129,6 @@ internal static class RvMobile
             _homeRot = model.rotation;
             _homeKnown = true;
             RvChassis.Prepare(model);
-            RvMapMarker.Bind(RVManager.Root);
         }
         if (!_built)
         {
@@ -229,7 +228,7 @@ internal static class RvMobile
         return true;
     }
 
-    /// <summary>A vehicle that starts while the RV is spawning its chassis is that chassis.</summary>
+    /// <summary>A vehicle that starts while the RV is spawning its chassis is that chassis; the property's map marker is bound for the trip.</summary>
     internal static void OnVehicleStartClient(LandVehicle v)
     {
         if (!_spawning || v == null || _chassis != null) return;
@@ -238,12 +237,19 @@ internal static class RvMobile
         // The chassis' own body is hidden; the RV's model is what shows.
         foreach (Renderer r in v.GetComponentsInChildren<Renderer>(true)) r.enabled = false;
         _chassis = v;
+        // The model is hung on the chassis where the model stands, as on a take-out; a chassis
+        // started elsewhere (a loaded save) then goes back to its spot, carrying the model.
+        Vector3 at = v.transform.position;
+        Quaternion turn = v.transform.rotation;
+        v.transform.SetPositionAndRotation(model.position, model.rotation);
         model.SetParent(v.transform, true);
         RvChassis.Attach(v, model);
         RvWheels.Capture(model, v, _homePos, _homeRot);
         RvSteps.Capture(model, _homeRot);
         RvTuning.OnAttach(v);
         RvPaint.OnAttach(v);
+        v.transform.SetPositionAndRotation(at, turn);
+        RvMapMarker.Bind(RVManager.Root);
         if (RVManager.Property != null) RvAway.Begin(RVManager.Property, v);
         RepairSave.Instance?.SetAway(v.transform.position, v.transform.rotation);
     }

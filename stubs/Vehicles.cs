@@ -1,6 +1,6 @@
 // Stand-in for the game's vehicles (Il2CppScheduleOne.Vehicles), map markers, arrest screen and
 // water volumes: a LandVehicle is a GameObject with a Rigidbody and wheel colliders; the
-// VehicleManager spawns one and starts it as the game's network start would. The methods the
+// VehicleManager spawns one with its network id and starts it as the game's network start would. The methods the
 // mod's patches target are real, non-inlined methods.
 using System;
 using System.Collections.Generic;
@@ -30,6 +30,7 @@ namespace Il2CppScheduleOne.Vehicles
         public float Speed_Kmh;
         public bool LocalPlayerIsDriver;
         public Map.POI POI;
+        public Il2CppFishNet.Object.NetworkObject NetworkObject;
         public Il2CppReferenceArray<VehicleSeat> Seats = new Il2CppReferenceArray<VehicleSeat>(0);
 
         public void OverrideMaxSteerAngle(float angle) { MaxSteerAngle = angle; }
@@ -47,6 +48,7 @@ namespace Il2CppScheduleOne.Vehicles
     public class VehicleManager : DevUtilities.NetworkSingleton<VehicleManager>
     {
         public List<LandVehicle> AllVehicles = new List<LandVehicle>();
+        private static int _lastId = 1000;
 
         /// <summary>Builds a small car: body, rigidbody, four wheel colliders and two seats, then starts it.</summary>
         public LandVehicle SpawnAndReturnVehicle(string code, Vector3 position, Quaternion rotation, bool playerOwned)
@@ -59,6 +61,8 @@ namespace Il2CppScheduleOne.Vehicles
             v.Rb = go.AddComponent<Rigidbody>();
             v.Rb.isKinematic = true;
             v.POI = go.AddComponent<Map.POI>();
+            v.NetworkObject = go.AddComponent<Il2CppFishNet.Object.NetworkObject>();
+            v.NetworkObject.ObjectId = ++_lastId; // the network's id, the same on every side
             var body = GameObject.CreatePrimitive(PrimitiveType.Cube);
             body.name = "Body";
             body.transform.SetParent(go.transform, false);

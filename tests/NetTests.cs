@@ -1,5 +1,8 @@
 using Il2CppFishNet;
+using System.Linq;
 using Il2CppScheduleOne.PlayerScripts;
+using Il2CppScheduleOne.Vehicles;
+using RVRepairVan.Garage;
 using RVRepairVan.Base;
 using RVRepairVan.Example;
 using RVRepairVan.Managers;
@@ -48,6 +51,39 @@ public class NetTests
             Assert.NotNull(RvMobile.Chassis);
             Game.Carry();
             Assert.Null(RvMobile.Chassis);
+        }
+        finally { Game.Offline(); }
+    }
+
+    [Fact]
+    public void JoinerTakesTheHostsChassisAsTheRvsAndLetsItGoWhenItIsSentHome()
+    {
+        Game.Repaired((int)RvUpgrade.Engine);
+        try
+        {
+            Game.AsHost();
+            Assert.True(RvMobile.TakeOut());
+            int id = RvMobile.ChassisId;
+            RvMobile.HostSendHome("test");
+            (string Channel, bool ToServer, byte[] Bytes) Sync(int a) => Broadcasts.Sent.Last(s => RvMsg.TryDecode(s.Bytes, out RvMsg m) && m.Op == RvOp.ChassisSync && m.A == a);
+            var (take, home) = (Sync(id), Sync(-1));
+
+            Game.Repaired((int)RvUpgrade.Engine); // the joiner's own scene, the RV at home
+            Game.AsJoiner();
+            Vector3 homePos = RVManager.Model.position, at = new Vector3(60f, 0f, 0f);
+            var v = VehicleManager.Instance.SpawnAndReturnVehicle(RvMobile.ChassisCode, at, Quaternion.Euler(0f, 90f, 0f), true);
+            v.NetworkObject.ObjectId = id; // the host's chassis, started on the joiner
+            Assert.Null(RvMobile.Chassis);
+            Broadcasts.Deliver(take.Channel, take.Bytes);
+            Host.Frames(1);
+            Assert.Same(v, RvMobile.Chassis);
+            Assert.True(RvGarage.IsRv(v));
+            Assert.Equal(0f, Vector3.Distance(at, RVManager.Model.position), 3);
+
+            Broadcasts.Deliver(home.Channel, home.Bytes);
+            Host.Frames(1);
+            Assert.Null(RvMobile.Chassis);
+            Assert.Equal(homePos, RVManager.Model.position);
         }
         finally { Game.Offline(); }
     }

@@ -34,6 +34,8 @@ internal static class RvMobile
     private static bool _driving;
     private static bool _built;
     private static bool _restored;
+    /// <summary>On a joiner: the network id of the vehicle that the host named as the chassis; -1 when home.</summary>
+    private static int _hostChassis = -1;
     private static InteractableObject? _wheel;
     private static Transform? _boxModel;
     private static Bounds _box;
@@ -41,6 +43,7 @@ internal static class RvMobile
     private static bool Host => !NetworkBus.Online || NetworkBus.IsServer;
 
     internal static LandVehicle? Chassis => _chassis;
+    internal static int ChassisId => _chassis != null ? _chassis.NetworkObject.ObjectId : -1;
     internal static bool Driving => _chassis != null && _chassis.LocalPlayerIsDriver;
     internal static bool Away => _chassis != null;
 
@@ -228,10 +231,13 @@ internal static class RvMobile
         return true;
     }
 
-    /// <summary>A vehicle that starts while the RV is spawning its chassis is that chassis; the property's map marker is bound for the trip.</summary>
+    /// <summary>
+    /// A vehicle that starts while the RV is spawning its chassis, or that the host named as it,
+    /// is that chassis; the property's map marker is bound for the trip.
+    /// </summary>
     internal static void OnVehicleStartClient(LandVehicle v)
     {
-        if (!_spawning || v == null || _chassis != null) return;
+        if (v == null || _chassis != null || !_spawning && (_hostChassis < 0 || v.NetworkObject.ObjectId != _hostChassis)) return;
         Transform? model = RVManager.Model;
         if (model == null) return;
         // The chassis' own body is hidden; the RV's model is what shows.
@@ -252,12 +258,31 @@ internal static class RvMobile
         RvMapMarker.Bind(RVManager.Root);
         if (RVManager.Property != null) RvAway.Begin(RVManager.Property, v);
         RepairSave.Instance?.SetAway(v.transform.position, v.transform.rotation);
+        NetworkBus.BroadcastToAll(RvOp.ChassisSync, ChassisId);
     }
 
-    /// <summary>Sends the RV home: the chassis goes, the model is back in its spot.</summary>
+    /// <summary>On a joiner: the host's word on which vehicle is the RV's chassis, or -1 when the RV is home.</summary>
+    internal static void ApplyChassis(int id)
+    {
+        _hostChassis = id;
+        if (id < 0) { Home("the host sent it home"); return; }
+        _pendingEnter = false;
+        VehicleManager manager = NetworkSingleton<VehicleManager>.Instance;
+        if (manager != null) foreach (LandVehicle v in manager.AllVehicles) OnVehicleStartClient(v);
+    }
+
+    /// <summary>Sends the RV home: the joiners hear it first, then the chassis goes.</summary>
     internal static bool HostSendHome(string why)
     {
         if (_chassis == null || !Host) return false;
+        NetworkBus.BroadcastToAll(RvOp.ChassisSync, -1);
+        return Home(why);
+    }
+
+    /// <summary>The chassis goes (the host despawns it), the model is back in its spot.</summary>
+    private static bool Home(string why)
+    {
+        if (_chassis == null) return false;
         LandVehicle chassis = _chassis;
         Transform? model = RVManager.Model;
         RvMapMarker.Release(chassis);
@@ -271,7 +296,7 @@ internal static class RvMobile
         }
         _chassis = null;
         _driving = false;
-        UnityEngine.Object.Destroy(chassis.gameObject);
+        if (Host) UnityEngine.Object.Destroy(chassis.gameObject);
         RepairSave.Instance?.ClearAway();
         if (RVManager.Property != null) RvAway.End(RVManager.Property);
         RvHatch.OnDriveStop();
@@ -302,6 +327,7 @@ internal static class RvMobile
         _chassis = null;
         _homeParent = null;
         _homeKnown = _spawning = _pendingEnter = _driving = _built = _restored = false;
+        _hostChassis = -1;
         _wheel = null;
         _boxModel = null;
         RVManager.Reset();

@@ -24,6 +24,7 @@ internal enum RvOp
     SendHomeRequest = 12,
     DriveRequest = 13,
     PayAnswer = 14,
+    ChassisSync = 15,
 }
 
 /// <summary>One message: its op, the sender's network object id and up to three values.</summary>
@@ -138,6 +139,7 @@ internal static class NetworkBus
                     RvPaint.Broadcast();
                     RvUpgrades.Broadcast();
                     BroadcastToAll(RvOp.InteriorSync, RvInterior.Unlocked, RvInterior.Removed);
+                    BroadcastToAll(RvOp.ChassisSync, RvMobile.ChassisId);
                     break;
                 case RvOp.BatterySwap: RvBattery.HostOnSwap(); break;
                 case RvOp.HatchRequest: RvHatch.HostOnRequest(m.A); break;
@@ -161,6 +163,7 @@ internal static class NetworkBus
             case RvOp.UpgradesSync: RvUpgrades.ApplySync(m.A); break;
             case RvOp.InteriorSync: RvInterior.ApplySync(m.A, m.B); break;
             case RvOp.PayAnswer: ClientPayment.Settle(m.A, m.B != 0); break;
+            case RvOp.ChassisSync: RvMobile.ApplyChassis(m.A); break;
             case RvOp.RiderPose: RvRiders.OnPose(m); break;
         }
     }

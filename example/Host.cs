@@ -1,7 +1,8 @@
 // The example host: does MelonLoader's part for the mod and no more - creates Core, applies the
 // mod's Harmony patches, calls it at start, on a scene load and on every frame. The scene it
 // loads is the least the mod looks for: the RV property with its map marker and its model (shell,
-// roof hatch, tyres), a save intercom, Marco and the game's managers.
+// roof hatch, tyres, step, steering wheel, cab chairs, interior parts), a save intercom, Marco and
+// the game's managers.
 using System.IO;
 using Il2CppScheduleOne.GameTime;
 using Il2CppScheduleOne.Money;
@@ -64,10 +65,33 @@ public static class Host
         main.transform.SetParent(inner, false);
         var body = new Material(Shader.Find("Lit")) { name = "rv_Main mat" };
         body.SetTexture("_BaseMap", Striped(16));
-        main.AddComponent<MeshRenderer>().sharedMaterials = new[] { body };
-        // The shell's mesh, 2.4 m wide, 6 m long and 2.6 m tall; rv/Main's z points up.
+        var shell = main.AddComponent<MeshRenderer>();
+        shell.sharedMaterials = new[] { body };
+        // The shell's mesh, 2.4 m wide, 6 m long and 2.6 m tall; rv/Main's z points up and its -y ahead.
         main.transform.localRotation = Quaternion.Euler(-90f, 0f, 0f);
         main.AddComponent<MeshFilter>().sharedMesh = new Mesh { name = "rv_Main", bounds = new Bounds(new Vector3(0f, 0f, 1.3f), new Vector3(2.4f, 6f, 2.6f)) };
+        Batch(shell);
+
+        // The door step and the steering wheel, static-batched as the shell; the cab chairs and the
+        // interior parts under rv/Main/Interior, each a plain box (centre and size in rv/Main's space).
+        Batch(Box("Steps", main.transform, new Vector3(1.4f, -1f, 0.25f), new Vector3(0.3f, 0.6f, 0.2f)));
+        Batch(Box("SteeringWheel", main.transform, new Vector3(-0.5f, -2.5f, 1.2f), new Vector3(0.4f, 0.05f, 0.4f)));
+        var interior = new GameObject("Interior").transform;
+        interior.SetParent(main.transform, false);
+        foreach (var (name, at, size) in new[]
+        {
+            ("Chair", new Vector3(-0.5f, -1.9f, 0.5f), new Vector3(0.5f, 0.5f, 1f)),
+            ("Chair (1)", new Vector3(0.5f, -1.9f, 0.5f), new Vector3(0.5f, 0.5f, 1f)),
+            ("Bed", new Vector3(0f, 2.2f, 0.25f), new Vector3(1.8f, 1.4f, 0.5f)),
+            ("Kitchen", new Vector3(0.9f, 0.5f, 0.45f), new Vector3(0.5f, 1.5f, 0.9f)),
+            ("UpperCabinets", new Vector3(0.95f, 0.5f, 1.9f), new Vector3(0.4f, 1.5f, 0.5f)),
+            ("LowerCabinets", new Vector3(-0.95f, 0.5f, 0.4f), new Vector3(0.4f, 1.5f, 0.8f)),
+            ("BedroomWall", new Vector3(0f, 1.4f, 1.1f), new Vector3(2.2f, 0.05f, 2.2f)),
+            ("CabWall", new Vector3(0.7f, -1.5f, 1.1f), new Vector3(0.8f, 0.05f, 2.2f)),
+            ("BedsideTable", new Vector3(0.8f, 1.7f, 0.3f), new Vector3(0.4f, 0.4f, 0.6f)),
+            ("Decor", new Vector3(-0.9f, -0.5f, 1.5f), new Vector3(0.2f, 0.3f, 0.3f)),
+        })
+            Box(name, interior, at, size);
 
         // The roof hatch: a lid propped open past upright (145 degrees) on the roof panel, drawn by the static batch.
         var roof = new GameObject("RoofPanel").transform;
@@ -99,6 +123,25 @@ public static class Host
         var marco = new GameObject("Marco").AddComponent<Marco>();
         marco.ID = "marco_baron";
         marco.transform.position = new Vector3(-5f, 0f, 3f);
+    }
+
+    /// <summary>A plain part: a box of the size, centred at the local point.</summary>
+    private static MeshRenderer Box(string name, Transform parent, Vector3 at, Vector3 size)
+    {
+        var part = new GameObject(name);
+        part.transform.SetParent(parent, false);
+        part.transform.localPosition = at;
+        part.AddComponent<MeshFilter>().sharedMesh = new Mesh { name = name, bounds = new Bounds(Vector3.zero, size) };
+        var r = part.AddComponent<MeshRenderer>();
+        r.sharedMaterials = new[] { new Material(Shader.Find("Lit")) { name = name + " mat" } };
+        return r;
+    }
+
+    /// <summary>Static-batched as the game's RV model is; the stand-in batches a part in its own space.</summary>
+    private static void Batch(Renderer r)
+    {
+        r.isPartOfStaticBatch = true;
+        r.staticBatchRootTransform = r.transform;
     }
 
     /// <summary>The shell's texture: grey, with a green stripe across its middle half.</summary>

@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine's rendering and physics types. Rendering draws nothing: meshes, materials and
+// Stand-in for UnityEngine's rendering and physics types. Rendering draws nothing (Graphics keeps the frame's draws): meshes, materials and
 // textures only keep their data (textures keep real pixel arrays). Physics casts test rays against the world
 // boxes of the enabled colliders that exist; bodies only keep their values.
 using System;
@@ -167,12 +167,20 @@ namespace UnityEngine
 
     public static class Graphics
     {
-        /// <summary>Stand-in only: how many meshes were drawn (nothing is rendered).</summary>
-        public static int DrawCount;
-        public static void DrawMesh(Mesh mesh, Matrix4x4 m, Material mat, int layer) => DrawCount++;
-        public static void DrawMesh(Mesh mesh, Matrix4x4 m, Material mat, int layer, Camera cam, int sub) => DrawCount++;
+        private static readonly List<(Mesh Mesh, Matrix4x4 Matrix, Material Material, int SubMesh)> _drawn = new List<(Mesh, Matrix4x4, Material, int)>();
+        private static int _frame = -1;
+        /// <summary>Stand-in only: nothing is rendered; the meshes drawn in this frame are kept, with where and how.</summary>
+        public static IReadOnlyList<(Mesh Mesh, Matrix4x4 Matrix, Material Material, int SubMesh)> Drawn =>
+            _frame == Time.frameCount ? _drawn : new List<(Mesh, Matrix4x4, Material, int)>();
+        private static void Draw(Mesh mesh, Matrix4x4 m, Material mat, int sub)
+        {
+            if (_frame != Time.frameCount) { _drawn.Clear(); _frame = Time.frameCount; }
+            _drawn.Add((mesh, m, mat, sub));
+        }
+        public static void DrawMesh(Mesh mesh, Matrix4x4 m, Material mat, int layer) => Draw(mesh, m, mat, 0);
+        public static void DrawMesh(Mesh mesh, Matrix4x4 m, Material mat, int layer, Camera cam, int sub) => Draw(mesh, m, mat, sub);
         public static void DrawMesh(Mesh mesh, Matrix4x4 m, Material mat, int layer, Camera cam, int sub,
-            MaterialPropertyBlock props, bool castShadows, bool receiveShadows = true) => DrawCount++;
+            MaterialPropertyBlock props, bool castShadows, bool receiveShadows = true) => Draw(mesh, m, mat, sub);
         public static void Blit(Texture src, RenderTexture dst) { dst.Source = src as Texture2D; }
     }
 

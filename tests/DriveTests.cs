@@ -1,3 +1,4 @@
+using System.Linq;
 using Il2CppScheduleOne.PlayerScripts;
 using Il2CppScheduleOne.UI;
 using RVRepairVan.Api;
@@ -59,6 +60,31 @@ public class DriveTests
         Host.Frames(1);
         Assert.True(RvMobile.Chassis.POI.enabled);
         Assert.False(parked.enabled);
+    }
+
+    [Fact]
+    public void BatchedPartsAreDrawnWithTheChassisTheStepFoldedAndTheWheelTurnedUntilHome()
+    {
+        Game.Repaired((int)RvUpgrade.Engine);
+        Transform main = RVManager.Model.Find("rv/Main");
+        Transform pivot = main.Find(RvChassis.PivotName);
+        var shell = main.GetComponent<MeshRenderer>();
+        Assert.True(RvMobile.TakeOut());
+        RvMobile.Chassis.LocalPlayerIsDriver = true;
+        pivot.localRotation *= Quaternion.AngleAxis(90f, Chassis.Api.ChassisApi.Profiles[RvChassis.Code].Steering.Axis); // the Chassis mod turns it
+        RvMobile.Chassis.transform.SetPositionAndRotation(new Vector3(50f, 0f, 0f), Quaternion.Euler(0f, 90f, 0f));
+        Host.Frames(40);
+        Assert.True(shell.forceRenderingOff);
+        foreach (Transform part in new[] { main, main.Find("Steps"), pivot.Find("SteeringWheel") })
+        {
+            var drawn = Graphics.Drawn.Single(d => d.Mesh == part.GetComponent<MeshFilter>().sharedMesh).Matrix;
+            foreach (Vector3 p in new[] { Vector3.zero, Vector3.one })
+                Assert.Equal(0f, Vector3.Distance(part.TransformPoint(p), drawn.MultiplyPoint3x4(p)), 3);
+        }
+        Assert.True(RvRepairVanApi.SendHome("test"));
+        Host.Frames(1);
+        Assert.DoesNotContain(Graphics.Drawn, d => d.Mesh.name == "rv_Main");
+        Assert.False(shell.forceRenderingOff);
     }
 
     [Fact]

@@ -75,6 +75,10 @@ public class FittingsTests
     public void StripesMaskIsMadeFromTheShellTexture()
     {
         Game.Repaired();
+        Assert.True(Game.Logged("[Stripes] the shell is static-batched"));
+        RVManager.Model.Find("rv/Main").GetComponent<MeshRenderer>().isPartOfStaticBatch = false; // a shell out of the batch
+        RvStripes.Reset();
+        RvPaint.Show();
         var layer = RVManager.Model.Find("rv/Main/" + RvStripes.MaterialName).GetComponent<MeshRenderer>();
         var mask = (Texture2D)layer.sharedMaterials[0].GetTexture("_BaseMap");
         var pixels = mask.GetPixels32();

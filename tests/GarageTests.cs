@@ -58,14 +58,18 @@ public class GarageTests
     }
 
     [Fact]
-    public void InteriorPartAndCookGearToggleInTheSave()
+    public void InteriorPartAndCookGearToggleInTheSaveAndTheRv()
     {
         var rv = InMarcosGarage();
+        var kitchen = RVRepairVan.Managers.RVManager.Model.Find("rv/Main/Interior/Kitchen").gameObject;
         Assert.Null(BodyshopApi.Pick(rv, RvGarage.InteriorCategory, "kitchen"));
         Assert.Equal((int)RvPart.Kitchen, RepairStateStore.GetInteriorRemoved());
         Assert.Equal(100000 - RvInterior.Price(RvPart.Kitchen), Cash.cashBalance);
+        Assert.False(kitchen.activeSelf);
         Assert.Null(BodyshopApi.Pick(rv, RvGarage.InteriorCategory, "kitchen"));
         Assert.Equal(0, RepairStateStore.GetInteriorRemoved());
+        Assert.True(kitchen.activeSelf);
+        Assert.False(Game.Logged("furniture is not measured"));
         Assert.Null(BodyshopApi.Pick(rv, RvGarage.InteriorCategory, "cookgear"));
         Assert.Equal(65536, RepairStateStore.GetInteriorRemoved());
         Assert.Equal(100000 - RvInterior.Price(RvPart.Kitchen), Cash.cashBalance);

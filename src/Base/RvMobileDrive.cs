@@ -254,6 +254,7 @@ internal static class RvMobile
         RvSteps.Capture(model, _homeRot);
         RvTuning.OnAttach(v);
         RvPaint.OnAttach(v);
+        RvRedraw.Begin(model);
         v.transform.SetPositionAndRotation(at, turn);
         RvMapMarker.Bind(RVManager.Root);
         if (RVManager.Property != null) RvAway.Begin(RVManager.Property, v);
@@ -294,6 +295,7 @@ internal static class RvMobile
             model.SetParent(_homeParent, true);
             model.SetPositionAndRotation(_homePos, _homeRot);
         }
+        RvRedraw.End();
         _chassis = null;
         _driving = false;
         if (Host) UnityEngine.Object.Destroy(chassis.gameObject);

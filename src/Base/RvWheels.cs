@@ -405,6 +405,24 @@ internal static class RvWheels
         _chassis = null;
     }
 
+    /// <summary>
+    /// The redraw's matrix for a static tyre: its Motion, taken from the chassis' space into the
+    /// world at home; identity for every other renderer.
+    /// </summary>
+    internal static Matrix4x4 Offset(Renderer r)
+    {
+        foreach (Tyre tyre in _tyres)
+        {
+            if (tyre.Static && tyre.R != null && r != null && tyre.R.Pointer == r.Pointer)
+            {
+                Matrix4x4 home = Matrix4x4.TRS(_homePos, _homeRot, Vector3.one);
+                return home * tyre.Motion * home.inverse;
+            }
+        }
+
+        return Matrix4x4.identity;
+    }
+
     private static IEnumerator Loop()
     {
         int failures = 0;

@@ -70,9 +70,8 @@ public static class Host
         // The shell's mesh, 2.4 m wide, 6 m long and 2.6 m tall; rv/Main's z points up and its -y ahead.
         main.transform.localRotation = Quaternion.Euler(-90f, 0f, 0f);
         main.AddComponent<MeshFilter>().sharedMesh = new Mesh { name = "rv_Main", bounds = new Bounds(new Vector3(0f, 0f, 1.3f), new Vector3(2.4f, 6f, 2.6f)) };
-        Batch(shell);
 
-        // The door step and the steering wheel, static-batched as the shell; the cab chairs and the
+        // The door step and the steering wheel, static-batched (the shell is not); the cab chairs and the
         // interior parts under rv/Main/Interior, each a plain box (centre and size in rv/Main's space).
         Batch(Box("Steps", main.transform, new Vector3(1.4f, -1f, 0.25f), new Vector3(0.3f, 0.6f, 0.2f)));
         Batch(Box("SteeringWheel", main.transform, new Vector3(-0.5f, -2.5f, 1.2f), new Vector3(0.4f, 0.05f, 0.4f)));
@@ -137,7 +136,7 @@ public static class Host
         return r;
     }
 
-    /// <summary>Static-batched as the game's RV model is; the stand-in batches a part in its own space.</summary>
+    /// <summary>Static-batched as the game's RV fittings are; the stand-in batches a part in its own space.</summary>
     private static void Batch(Renderer r)
     {
         r.isPartOfStaticBatch = true;

@@ -70,12 +70,15 @@ public class DriveTests
         Transform pivot = main.Find(RvChassis.PivotName);
         var shell = main.GetComponent<MeshRenderer>();
         Assert.True(RvMobile.TakeOut());
+        Vector3 onChassis = RvMobile.Chassis.transform.InverseTransformPoint(main.position);
         RvMobile.Chassis.LocalPlayerIsDriver = true;
         pivot.localRotation *= Quaternion.AngleAxis(90f, Chassis.Api.ChassisApi.Profiles[RvChassis.Code].Steering.Axis); // the Chassis mod turns it
         RvMobile.Chassis.transform.SetPositionAndRotation(new Vector3(50f, 0f, 0f), Quaternion.Euler(0f, 90f, 0f));
         Host.Frames(40);
-        Assert.True(shell.forceRenderingOff);
-        foreach (Transform part in new[] { main, main.Find("Steps"), pivot.Find("SteeringWheel") })
+        Assert.False(shell.forceRenderingOff); // the shell is out of the batch and rides with the chassis
+        Assert.Equal(0f, Vector3.Distance(RvMobile.Chassis.transform.TransformPoint(onChassis), main.position), 3);
+        Assert.DoesNotContain(Graphics.Drawn, d => d.Mesh.name == "rv_Main");
+        foreach (Transform part in new[] { main.Find("Steps"), pivot.Find("SteeringWheel") })
         {
             var drawn = Graphics.Drawn.Single(d => d.Mesh == part.GetComponent<MeshFilter>().sharedMesh).Matrix;
             foreach (Vector3 p in new[] { Vector3.zero, Vector3.one })
@@ -83,8 +86,8 @@ public class DriveTests
         }
         Assert.True(RvRepairVanApi.SendHome("test"));
         Host.Frames(1);
-        Assert.DoesNotContain(Graphics.Drawn, d => d.Mesh.name == "rv_Main");
-        Assert.False(shell.forceRenderingOff);
+        Assert.DoesNotContain(Graphics.Drawn, d => d.Mesh.name == "Steps");
+        Assert.False(main.Find("Steps").GetComponent<MeshRenderer>().forceRenderingOff);
     }
 
     [Fact]

@@ -72,18 +72,18 @@ public class FittingsTests
     }
 
     [Fact]
-    public void StripesMaskIsMadeFromTheShellTexture()
+    public void StripesMaskIsMadeFromTheShellTextureAndTakesTheBodyshopTrim()
     {
-        Game.Repaired();
-        Assert.True(Game.Logged("[Stripes] the shell is static-batched"));
-        RVManager.Model.Find("rv/Main").GetComponent<MeshRenderer>().isPartOfStaticBatch = false; // a shell out of the batch
-        RvStripes.Reset();
-        RvPaint.Show();
+        Game.Repaired((int)RvUpgrade.Engine);
         var layer = RVManager.Model.Find("rv/Main/" + RvStripes.MaterialName).GetComponent<MeshRenderer>();
         var mask = (Texture2D)layer.sharedMaterials[0].GetTexture("_BaseMap");
         var pixels = mask.GetPixels32();
         Assert.Equal(0, pixels[0].a);
         Assert.Equal(255, pixels[8 * 16 + 3].a);
         Assert.Equal(0, pixels[15 * 16 + 3].a);
+        Assert.True(RvMobile.TakeOut());
+        Chassis.Api.ChassisApi.SetTuning(RvMobile.Chassis, "paint2", "00FF00,classic"); // the bodyshop's trim
+        Assert.Equal(new Color(0f, 1f, 0f, 1f), layer.sharedMaterials[0].color);
+        Assert.Equal("00FF00,classic", RepairStateStore.GetPaint2());
     }
 }

@@ -92,7 +92,7 @@ public static class Host
         })
             Box(name, interior, at, size);
 
-        // The roof hatch: a lid propped open past upright (145 degrees) on the roof panel, drawn by the static batch.
+        // The roof hatch: a lid propped open 35 degrees on the roof panel, drawn by the static batch.
         var roof = new GameObject("RoofPanel").transform;
         roof.SetParent(main.transform, false);
         roof.localPosition = new Vector3(0f, 0f, 2.5f);

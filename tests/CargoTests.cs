@@ -49,6 +49,12 @@ public class CargoTests
             Host.Frames(1);
         }
         Assert.True(crate.velocity.x < -0.1f);
+
+        crate.transform.SetParent(null, true); // carried out and dropped outside
+        crate.velocity = new Vector3(0f, 0f, 1f);
+        chassis.rotation = Quaternion.Euler(0f, 90f, 0f) * chassis.rotation;
+        Host.Frames(1);
+        Assert.Equal(new Vector3(0f, 0f, 1f), crate.velocity);
     }
 
     [Fact]

@@ -57,7 +57,8 @@ public class FittingsTests
         Game.UseHatch();
         Host.Frames(40);
         Assert.False(RvHatch.IsOpen);
-        Assert.Equal(145f, Quaternion.Angle(propped, lid.localRotation), 1);
+        Assert.Equal(35f, Quaternion.Angle(propped, lid.localRotation), 1);
+        Assert.Equal(0f, Vector3.Angle(RVManager.Model.Find("rv/Main").forward, lid.forward), 1); // flat, face up
         Game.UseHatch();
         Host.Frames(40);
         Assert.Equal(0f, Quaternion.Angle(propped, lid.localRotation), 1);

@@ -113,10 +113,17 @@ internal static class RvCargo
         foreach (KeyValuePair<IntPtr, Cargo> kv in _cargo)
         {
             Rigidbody? rb = kv.Value.Rb;
-            // Collected rigidbodies are queued in _gone and removed after the loop, since the
-            // dictionary cannot change while it is enumerated.
+            // Collected rigidbodies and items carried out are queued in _gone and removed after the
+            // loop, since the dictionary cannot change while it is enumerated.
             if (rb == null || rb.WasCollected)
             {
+                _gone.Add(kv.Key);
+            }
+            // An item carried out of the RV is no longer under the chassis: it leaves the cargo
+            // with its own interpolation back, as Release gives it.
+            else if (!rb.transform.IsChildOf(t))
+            {
+                rb.interpolation = kv.Value.Was;
                 _gone.Add(kv.Key);
             }
             else if (!rb.isKinematic)

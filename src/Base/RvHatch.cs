@@ -271,13 +271,13 @@ namespace RVRepairVan.Base
             Vector3 rearM = centreM - across * (lengthM * 0.5f) - lid * (thicknessM * 0.5f);
 
             // The rotation in rv/Main that takes the propped lid down to shut: of the two
-            // directions, the one that leaves the lid's normal lower.
+            // directions, the one that leaves the lid's normal up.
             Quaternion upR = Quaternion.AngleAxis(lean - 180f, axis);
-            Quaternion dnR = Quaternion.AngleAxis(180f - lean, axis);
-            // Both candidates turn the lid's normal into the forward axis; whichever leaves the
-            // rotated normal with the smaller z is the one that swings the lid down rather than
-            // over.
-            Quaternion openRot = (upR * lid).z < (dnR * lid).z ? upR : dnR;
+            Quaternion dnR = Quaternion.AngleAxis(lean, axis);
+            // Both candidates lay the lid's normal along the forward axis, up or down; whichever
+            // leaves the rotated normal with the larger z is the one that swings the lid down
+            // rather than over its hinge.
+            Quaternion openRot = (upR * lid).z > (dnR * lid).z ? upR : dnR;
 
             // The same rotation, expressed in the lid parent's frame.
             Transform parent = hatch.parent;

@@ -128,7 +128,8 @@ namespace RVRepairVan.Base
             m.SetTexture("_BaseMap", mask);
             Tex("_MainTex", mask, (x, p, t) => x.SetTexture(p, t)); // same slot under the other name, where there is one
 
-            // white, alpha 0: the mask's alpha decides what is drawn
+            // white, alpha 0: nothing is drawn, and the shell's own stripes show, until the bodyshop's
+            // trim colour (alpha 1) comes; then the mask's alpha decides what is drawn
             var white = new Color(1f, 1f, 1f, 0f);
             m.color = white;
             if (m.HasProperty("_BaseColor")) m.SetColor("_BaseColor", white);

@@ -83,11 +83,11 @@ namespace RVRepairVan.Compat
         private static void Check()
         {
             // Each object is looked up until found, so one that spawns late is still picked up on
-            // a later check.
-            if (_ship == null)
-                _ship = GameObject.Find(ShipName);
-            if (_door == null)
-                _door = GameObject.Find(DoorName);
+            // a later check, and is switched at once for the state the other already has.
+            if (_ship == null && (_ship = GameObject.Find(ShipName)) != null)
+                _ship.SetActive(!_hidden);
+            if (_door == null && (_door = GameObject.Find(DoorName)) != null)
+                _door.SetActive(!_hidden);
             if (_ship == null && _door == null)
                 return;
 

@@ -199,7 +199,7 @@ internal static class RvGarage
                     ? L10n.T("Paid for. Taking it out or putting it back is free.")
                     : L10n.T("Pay once, then take it out or put it back for free."),
                 Price = RvInterior.Price(part),
-                Rule = PriceRule.ChargeAlways,
+                Rule = PriceRule.Base,
                 Toggle = true,
                 Installed = _ => !RvInterior.IsRemoved(part),
                 Unlocked = _ => RvInterior.IsUnlocked(part),

@@ -9,12 +9,10 @@ using UnityEngine;
 namespace RVRepairVan.Api;
 
 /// <summary>
-/// Every member reads live state on each access; nothing here is cached.
+/// The supported door into the RV for another mod. Every member reads live state on each
+/// access; nothing here is cached.
 /// </summary>
 [SourceNotice(SourceNotice.Short)]
-/// <summary>
-/// The supported door into the RV for another mod.
-/// </summary>
 public static class RvRepairVanApi
 {
     /// <summary>Bumps when this surface changes.</summary>

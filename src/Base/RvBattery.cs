@@ -33,15 +33,15 @@ namespace RVRepairVan.Base
         internal static bool Dead
         {
             // A joiner reads the last value the host sent; the host reads its saved state.
-            get { return ClientMode ? _cDead : RepairStateStore.GetBatteryDead(); }
+            get { return ClientMode ? _clientDead : RepairStateStore.GetBatteryDead(); }
         }
 
-        private static bool _cDead;
+        private static bool _clientDead;
 
         // ---------- lifecycle ----------
 
         /// <summary>Fresh save / map leave: a joiner forgets the host's state.</summary>
-        internal static void ResetClient() { _cDead = false; }
+        internal static void ResetClient() { _clientDead = false; }
 
         // ---------- host roll ----------
 
@@ -134,7 +134,7 @@ namespace RVRepairVan.Base
             if (ClientMode)
             {
                 // Cleared locally at once so the wheel works without waiting for the host's reply.
-                _cDead = false;
+                _clientDead = false;
                 NetworkBus.SendToHost(RvOp.BatterySwap, 0, 0, 0);
                 Core.Log.Msg("[Battery] battery swapped - told the host.");
             }
@@ -167,10 +167,10 @@ namespace RVRepairVan.Base
         /// start pending cancels it.</summary>
         internal static void ApplySync(int dead)
         {
-            bool was = _cDead;
-            _cDead = dead != 0;
+            bool was = _clientDead;
+            _clientDead = dead != 0;
             // Only a rising edge cancels, so repeated syncs of "flat" do not cancel later starts.
-            if (_cDead && !was && RvMobile.CancelPendingEnter())
+            if (_clientDead && !was && RvMobile.CancelPendingEnter())
             {
                 Core.Log.Msg("[Battery] the host says the battery is flat - the start failed.");
                 TellLocalPlayer();

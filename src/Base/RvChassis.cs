@@ -242,26 +242,26 @@ internal static class RvChassis
         _chairs = false;
         if (model == null) return;
         Transform? interior = model.Find("rv/Main/Interior");
-        Transform? pieceA = interior != null ? interior.Find("Chair") : null;
-        Transform? pieceB = interior != null ? interior.Find("Chair (1)") : null;
-        if (pieceA == null || pieceB == null)
+        Transform? chairA = interior != null ? interior.Find("Chair") : null;
+        Transform? chairB = interior != null ? interior.Find("Chair (1)") : null;
+        if (chairA == null || chairB == null)
         {
             Core.Log.Warning("[Chassis] cab chairs not found under rv/Main/Interior - the RV keeps vanilla seats.");
             return;
         }
         // Without a pivot, the driver's chair is the one nearer a fixed model-local dash point.
         Vector3 near = _pivot != null ? _pivot.position : model.TransformPoint(new Vector3(-4.74f, 1.92f, -0.84f));
-        Bounds bA = ChairBounds(pieceA);
-        Bounds bB = ChairBounds(pieceB);
+        Bounds bA = ChairBounds(chairA);
+        Bounds bB = ChairBounds(chairB);
         // On equal distance Chair is the driver's.
         bool aNearer = Vector3.Distance(bA.center, near) <= Vector3.Distance(bB.center, near);
-        _driverChair = aNearer ? pieceA : pieceB;
-        _passengerChair = aNearer ? pieceB : pieceA;
+        _driverChair = aNearer ? chairA : chairB;
+        _passengerChair = aNearer ? chairB : chairA;
         // Seats are stored model-local, so they stay right when the RV moves before Attach.
         _driverSeat = model.InverseTransformPoint(Cushion(aNearer ? bA : bB));
         _passengerSeat = model.InverseTransformPoint(Cushion(aNearer ? bB : bA));
         _chairs = true;
-        Core.Log.Msg("[Chassis] cab chairs: driver '" + (aNearer ? pieceA : pieceB).name
+        Core.Log.Msg("[Chassis] cab chairs: driver '" + (aNearer ? chairA : chairB).name
             + "' seat point at model-local " + _driverSeat.ToString("F2")
             + ", passenger at " + _passengerSeat.ToString("F2") + ".");
     }

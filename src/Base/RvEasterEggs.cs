@@ -85,9 +85,9 @@ internal static class RvEasterEggs
     {
         try
         {
-            var main = RVManager.Model;
-            if (main == null) return;
-            var parent = main.Find("rv/Main");
+            var model = RVManager.Model;
+            if (model == null) return;
+            var parent = model.Find("rv/Main");
             if (parent == null)
             {
                 Core.Log.Warning("[Eggs] 'rv/Main' not found under the RV model - no props.");
@@ -177,9 +177,9 @@ internal static class RvEasterEggs
         var hover = new GameObject("Hover") { layer = RvMobile.InteractionLayer() };
         hover.transform.SetParent(group, false);
         hover.transform.localPosition = new Vector3(0f, 0f, 0.010f);
-        var z = hover.AddComponent<BoxCollider>();
-        z.isTrigger = true;
-        z.size = new Vector3(0.20f, 0.26f, 0.06f);
+        var trigger = hover.AddComponent<BoxCollider>();
+        trigger.isTrigger = true;
+        trigger.size = new Vector3(0.20f, 0.26f, 0.06f);
         var io = hover.AddComponent<InteractableObject>();
         io.SetMessage(L10n.T("Leaves of Grass. Signed 'W.W.'"));
         io.SetInteractableState(InteractableObject.EInteractableState.Label);
@@ -292,8 +292,8 @@ internal static class RvEasterEggs
         }
 
         var mesh = pick.sharedMesh;
-        var size0b = mesh.bounds;
-        var longest = Mathf.Max(size0b.size.x, Mathf.Max(size0b.size.y, size0b.size.z));
+        var bounds = mesh.bounds;
+        var longest = Mathf.Max(bounds.size.x, Mathf.Max(bounds.size.y, bounds.size.z));
         float scale = longest > 0.0001f ? size / longest : 1f;
         var holder = new GameObject(name);
         holder.layer = parent.gameObject.layer;
@@ -306,19 +306,18 @@ internal static class RvEasterEggs
         var turn = Quaternion.Euler(_meshEuler);
         go.transform.localRotation = turn;
         // Highest mesh point in rotated local space, taken from the eight bounds corners.
-        var size0 = mesh.bounds;
         float yMax = float.MinValue;
-        var c0 = turn * size0.center;
+        var center = turn * bounds.center;
         for (int i = 0; i < 8; i++)
         {
-            var local = size0.center + Vector3.Scale(size0.extents,
+            var local = bounds.center + Vector3.Scale(bounds.extents,
                 new Vector3((i & 1) == 0 ? -1 : 1, (i & 2) == 0 ? -1 : 1, (i & 4) == 0 ? -1 : 1));
             yMax = Mathf.Max(yMax, (turn * local).y);
         }
-        go.transform.localPosition = -new Vector3(c0.x, yMax, c0.z);
+        go.transform.localPosition = -new Vector3(center.x, yMax, center.z);
         if (lowerArms)
         {
-            Flatten(holder.transform, go.transform, size0, turn, peg.z);
+            Flatten(holder.transform, go.transform, bounds, turn, peg.z);
             if (Mathf.Abs(_suitTilt) > 0.01f)
             {
                 var pl = holder.transform.localPosition;
@@ -372,27 +371,27 @@ internal static class RvEasterEggs
         var fwd = Vector3.forward;
         var center = Vector3.Dot(b.center, side);
         float share = _armShare * b.size.z, tip = Mathf.Lerp(b.min.z, b.max.z, 0.6f);
-        var hinge = new Matrix4x4[n];
-        var arm = new int[n];
-        var mark = new Vector3[3];
-        var markGap = new float[] { 0, float.MaxValue, float.MaxValue };
+        var rest = new Matrix4x4[n];
+        var limb = new int[n];
+        var shoulder = new Vector3[3];
+        var shoulderGap = new float[] { 0, float.MaxValue, float.MaxValue };
         string log = "";
         for (int i = 0; i < n; i++)
         {
-            hinge[i] = poses[i].inverse;
-            var head = (Vector3)hinge[i].GetColumn(3);
+            rest[i] = poses[i].inverse;
+            var head = (Vector3)rest[i].GetColumn(3);
             float offset = Vector3.Dot(head, side) - center;
             if (Mathf.Abs(offset) < share || head.z < tip) continue;
-            arm[i] = offset > 0 ? 1 : 2;
+            limb[i] = offset > 0 ? 1 : 2;
             log += $" {i}:" + (offset / b.size.z).ToString("0.00");
-            if (Mathf.Abs(offset) < markGap[arm[i]])
+            if (Mathf.Abs(offset) < shoulderGap[limb[i]])
             {
-                markGap[arm[i]] = Mathf.Abs(offset);
-                mark[arm[i]] = head;
+                shoulderGap[limb[i]] = Mathf.Abs(offset);
+                shoulder[limb[i]] = head;
             }
         }
 
-        if (markGap[1] == float.MaxValue || markGap[2] == float.MaxValue)
+        if (shoulderGap[1] == float.MaxValue || shoulderGap[2] == float.MaxValue)
         {
             Core.Log.Warning(
                 $"[Eggs] no arm bones on both sides of '{mesh.name}' ({n} bones, arms:{log}) - the suit keeps its T-pose.");
@@ -404,41 +403,41 @@ internal static class RvEasterEggs
         for (int s = 1; s <= 2; s++)
         {
             float drop = (_armDrop + (s == 2 ? _armSkew : 0f)) * Mathf.Deg2Rad;
-            var point = s == 1 ? side : -side;
-            var rotation = Quaternion.FromToRotation(point,
-                (point * Mathf.Cos(drop) - fwd * Mathf.Sin(drop)).normalized);
-            pose[s] = Matrix4x4.Translate(mark[s]) * Matrix4x4.Rotate(rotation) * Matrix4x4.Translate(-mark[s]);
+            var outward = s == 1 ? side : -side;
+            var rotation = Quaternion.FromToRotation(outward,
+                (outward * Mathf.Cos(drop) - fwd * Mathf.Sin(drop)).normalized);
+            pose[s] = Matrix4x4.Translate(shoulder[s]) * Matrix4x4.Rotate(rotation) * Matrix4x4.Translate(-shoulder[s]);
         }
 
-        float liquid = b.min.z + .5f * b.size.z, slack = .02f * b.size.z;
+        float waist = b.min.z + .5f * b.size.z, slack = .02f * b.size.z;
         var top = new Vector3[5];
         var bottom = new Vector3[5];
-        var hold = new bool[5];
-        int tail = 0;
+        var found = new bool[5];
+        int legBones = 0;
         for (int i = 0; i < n; i++)
         {
-            if (arm[i] != 0) continue;
-            var head = (Vector3)hinge[i].GetColumn(3);
+            if (limb[i] != 0) continue;
+            var head = (Vector3)rest[i].GetColumn(3);
             float offset = Vector3.Dot(head, side) - center;
-            if (head.z > liquid || Mathf.Abs(offset) < slack) continue;
-            int half = offset > 0 ? 3 : 4;
-            arm[i] = half;
-            tail++;
-            if (!hold[half])
+            if (head.z > waist || Mathf.Abs(offset) < slack) continue;
+            int leg = offset > 0 ? 3 : 4;
+            limb[i] = leg;
+            legBones++;
+            if (!found[leg])
             {
-                top[half] = head;
-                bottom[half] = head;
-                hold[half] = true;
+                top[leg] = head;
+                bottom[leg] = head;
+                found[leg] = true;
             }
 
-            if (head.z > top[half].z) top[half] = head;
-            if (head.z < bottom[half].z) bottom[half] = head;
+            if (head.z > top[leg].z) top[leg] = head;
+            if (head.z < bottom[leg].z) bottom[leg] = head;
         }
 
         for (int s = 3; s <= 4; s++)
         {
             pose[s] = Matrix4x4.identity;
-            if (!hold[s] || top[s].z - bottom[s].z < .01f) continue;
+            if (!found[s] || top[s].z - bottom[s].z < .01f) continue;
             var trouser = bottom[s] - top[s];
             float offset = Vector3.Dot(bottom[s], side) - center;
             var swing = trouser - side * (offset * _legPull);
@@ -446,19 +445,19 @@ internal static class RvEasterEggs
             pose[s] = Matrix4x4.Translate(top[s]) * Matrix4x4.Rotate(swivel) * Matrix4x4.Translate(-top[s]);
         }
 
-        if (!hold[3] || !hold[4])
+        if (!found[3] || !found[4])
             Core.Log.Warning(
                 $"[Eggs] no leg bones on both sides of '{mesh.name}' - the legs keep their stance.");
 
         var bones = new Transform[n];
         for (int i = 0; i < n; i++)
         {
-            var hand = pose[arm[i]] * hinge[i];
+            var posed = pose[limb[i]] * rest[i];
             var bone = new GameObject("Bone" + i).transform;
             bone.SetParent(go.transform, false);
-            bone.localPosition = (Vector3)hand.GetColumn(3);
-            bone.localRotation = hand.rotation;
-            bone.localScale = hand.lossyScale;
+            bone.localPosition = (Vector3)posed.GetColumn(3);
+            bone.localRotation = posed.rotation;
+            bone.localScale = posed.lossyScale;
             bones[i] = bone;
         }
 
@@ -469,7 +468,7 @@ internal static class RvEasterEggs
         skin.sharedMaterials = pick.sharedMaterials;
         skin.updateWhenOffscreen = true;
         Core.Log.Msg(
-            $"[Eggs] suit arms lowered {_armDrop:0}/{_armDrop + _armSkew:0} degrees, legs pulled in {_legPull:0.00}: {n} bones, {tail} " +
+            $"[Eggs] suit arms lowered {_armDrop:0}/{_armDrop + _armSkew:0} degrees, legs pulled in {_legPull:0.00}: {n} bones, {legBones} " +
             $"leg bones, arm bones{log}.");
         return true;
     }
@@ -618,8 +617,7 @@ internal static class RvEasterEggs
 
     private static Texture2D NewTex(int w, int h, string name)
     {
-        var t = new Texture2D(w, h, TextureFormat.RGBA32, true) { name = "RVRepairVan_Egg_" + name, wrapMode = TextureWrapMode.Clamp, filterMode = FilterMode.Bilinear};
-        return t;
+        return new Texture2D(w, h, TextureFormat.RGBA32, true) { name = "RVRepairVan_Egg_" + name, wrapMode = TextureWrapMode.Clamp, filterMode = FilterMode.Bilinear};
     }
 
     private static Texture2D NumberTexture()
@@ -644,9 +642,9 @@ internal static class RvEasterEggs
             if (glyphs[gi][cy][cx] != '1') continue;
             int gx = x0 + gi * 6 * s + cx * s, gy = y0 + (6 - cy) * s;
             for (int py = 1; py < s - 1; py++)
-            for (int px0x = 1; px0x < s - 1; px0x++)
+            for (int dx = 1; dx < s - 1; dx++)
             {
-                int xx = gx + px0x, yy = gy + py;
+                int xx = gx + dx, yy = gy + py;
                 if (xx >= 0 && yy >= 0 && xx < 256 && yy < 112) px[yy * 256 + xx] = gold;
             }
         }

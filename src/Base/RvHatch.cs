@@ -277,14 +277,14 @@ namespace RVRepairVan.Base
             // Both candidates lay the lid's normal along the forward axis, up or down; whichever
             // leaves the rotated normal with the larger z is the one that swings the lid down
             // rather than over its hinge.
-            Quaternion openRot = (upR * lid).z > (dnR * lid).z ? upR : dnR;
+            Quaternion shutRot = (upR * lid).z > (dnR * lid).z ? upR : dnR;
 
             // The same rotation, expressed in the lid parent's frame.
             Transform parent = hatch.parent;
             Quaternion mainToParent = Quaternion.Inverse(parent.rotation) * main.rotation;
             // This conjugation re-expresses a rotation measured in rv/Main's frame in the parent's
             // frame, so it can be combined with localRotation and localPosition.
-            Quaternion shutInParent = mainToParent * openRot * Quaternion.Inverse(mainToParent);
+            Quaternion shutInParent = mainToParent * shutRot * Quaternion.Inverse(mainToParent);
 
             _pivot = parent.InverseTransformPoint(main.TransformPoint(rearM));
             _openPos = hatch.localPosition;
@@ -299,14 +299,14 @@ namespace RVRepairVan.Base
             _swing = Quaternion.Inverse(shutInParent);
 
             // The shut lid sits up and out by the seat offset.
-            Vector3 shutAcross = openRot * across;
+            Vector3 shutAcross = shutRot * across;
             // In rv/Main, z is up. The seat moves the shut lid _seatUp upward and _seatOut outward
             // along the lid's horizontal length direction.
             Vector3 seatInMain = new Vector3(0f, 0f, _seatUp) + new Vector3(shutAcross.x, shutAcross.y, 0f).normalized * _seatOut;
             _seat = mainToParent * seatInMain;
             _closedPos += _seat;
 
-            Vector3 shutCentre = rearM + openRot * (centreM - rearM) + seatInMain;
+            Vector3 shutCentre = rearM + shutRot * (centreM - rearM) + seatInMain;
             // The shut lid is axis-aligned in rv/Main's x/y. Its extent in each direction adds its
             // length and width projected onto that axis.
             _shutInMain = new Bounds(shutCentre, new Vector3(
@@ -407,10 +407,10 @@ namespace RVRepairVan.Base
                 holder.transform.localRotation = Quaternion.identity;
 
                 // A thin trigger as wide and long as the shut lid.
-                BoxCollider capsule = holder.AddComponent<BoxCollider>();
-                capsule.isTrigger = true;
-                capsule.center = Vector3.zero;
-                capsule.size = new Vector3(_shutInMain.size.x, _shutInMain.size.y, 0.06f);
+                BoxCollider trigger = holder.AddComponent<BoxCollider>();
+                trigger.isTrigger = true;
+                trigger.center = Vector3.zero;
+                trigger.size = new Vector3(_shutInMain.size.x, _shutInMain.size.y, 0.06f);
 
                 InteractableObject prompt = holder.AddComponent<InteractableObject>();
                 prompt.SetMessage(L10n.T("Close hatch"));

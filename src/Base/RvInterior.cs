@@ -26,14 +26,14 @@ internal static class RvInterior
         RvPart.BedroomWall, RvPart.CabWall, RvPart.BedsideTable, RvPart.Decor,
     };
 
-    private static int _cUnlocked;
-    private static int _cRemoved;
+    private static int _clientUnlocked;
+    private static int _clientRemoved;
     private static RvPart _preview;
 
     private static bool ClientMode => NetworkBus.Online && !NetworkBus.IsServer;
 
-    internal static int Unlocked => ClientMode ? _cUnlocked : RepairStateStore.GetInteriorUnlocked();
-    internal static int Removed => ClientMode ? _cRemoved : RepairStateStore.GetInteriorRemoved();
+    internal static int Unlocked => ClientMode ? _clientUnlocked : RepairStateStore.GetInteriorUnlocked();
+    internal static int Removed => ClientMode ? _clientRemoved : RepairStateStore.GetInteriorRemoved();
     internal static bool GearRemoved => (Removed & GearBit) != 0;
     internal static bool IsUnlocked(RvPart p) => (Unlocked & (int)p) != 0;
     internal static bool IsRemoved(RvPart p) => (Removed & (int)p) != 0;
@@ -104,8 +104,8 @@ internal static class RvInterior
 
     internal static void ApplySync(int unlocked, int removed)
     {
-        _cUnlocked = unlocked;
-        _cRemoved = removed;
+        _clientUnlocked = unlocked;
+        _clientRemoved = removed;
         Show();
     }
 
@@ -201,7 +201,7 @@ internal static class RvInterior
         Core.Log.Msg("[Interior] an old gutted interior is now every part paid for and taken out.");
     }
 
-    internal static void ResetClient() { _cUnlocked = _cRemoved = 0; _preview = RvPart.None; }
+    internal static void ResetClient() { _clientUnlocked = _clientRemoved = 0; _preview = RvPart.None; }
 }
 
 /// <summary>What keeps a part from going back in: items built where it stands.</summary>

@@ -122,7 +122,6 @@ internal static class RvNavWalls
             // takes sizes and centres in "rv/Main" space and relies on this rotation.
             root.transform.localRotation = Quaternion.LookRotation(Vector3.down, Vector3.forward);
 
-            const float thickness = WallThickness;
             const float lowZ = -2.2f;
             const float highZ = 1.2f;
             // Front is at maxX and rear at minX; the plain side wall is at minY and the door side
@@ -132,17 +131,17 @@ internal static class RvNavWalls
             var boxes = 0;
             // Front and rear walls run the full hull width, the side walls the full length;
             // the door side is split around the doorway.
-            boxes += Wall(root.transform, "Front", new Vector3(maxX - thickness / 2f, 0f, lowZ), new Vector3(thickness, hull.size.y, highZ));
-            boxes += Wall(root.transform, "Rear", new Vector3(minX + thickness / 2f, 0f, lowZ), new Vector3(thickness, hull.size.y, highZ));
-            boxes += Wall(root.transform, "Side", new Vector3(hull.center.x, minY + thickness / 2f, lowZ), new Vector3(hull.size.x, thickness, highZ));
+            boxes += Wall(root.transform, "Front", new Vector3(maxX - WallThickness / 2f, 0f, lowZ), new Vector3(WallThickness, hull.size.y, highZ));
+            boxes += Wall(root.transform, "Rear", new Vector3(minX + WallThickness / 2f, 0f, lowZ), new Vector3(WallThickness, hull.size.y, highZ));
+            boxes += Wall(root.transform, "Side", new Vector3(hull.center.x, minY + WallThickness / 2f, lowZ), new Vector3(hull.size.x, WallThickness, highZ));
             // Each door-side piece is built only when it has positive length, so a doorway
             // reaching past the hull leaves that end open. Example with the fallback hull (x
             // -5.75..4.85) and fallback door (1.45..2.6): the gap is 0.85..3.2, giving 6.6 m of
             // wall behind it and 1.65 m in front.
             if (doorOpenMin > minX)
-                boxes += Wall(root.transform, "DoorSideRear", new Vector3((minX + doorOpenMin) / 2f, maxY - thickness / 2f, lowZ), new Vector3(doorOpenMin - minX, thickness, highZ));
+                boxes += Wall(root.transform, "DoorSideRear", new Vector3((minX + doorOpenMin) / 2f, maxY - WallThickness / 2f, lowZ), new Vector3(doorOpenMin - minX, WallThickness, highZ));
             if (doorOpenMax < maxX)
-                boxes += Wall(root.transform, "DoorSideFront", new Vector3((doorOpenMax + maxX) / 2f, maxY - thickness / 2f, lowZ), new Vector3(maxX - doorOpenMax, thickness, highZ));
+                boxes += Wall(root.transform, "DoorSideFront", new Vector3((doorOpenMax + maxX) / 2f, maxY - WallThickness / 2f, lowZ), new Vector3(maxX - doorOpenMax, WallThickness, highZ));
 
             _root = root.transform;
             _model = model;
@@ -206,8 +205,8 @@ internal static class RvNavWalls
         // If nothing matched, or the union is shorter than 6 m or narrower than 2 m, the colliders
         // cover only part of the body. Count is reset to 0 so the log shows that no collider was
         // used.
-        var full = !any || bounds.size.x < HullMinFullFrame || bounds.size.y < HullMinDepth;
-        if (full) {
+        var incomplete = !any || bounds.size.x < HullMinFullFrame || bounds.size.y < HullMinDepth;
+        if (incomplete) {
             Core.Log.Warning($"[NavWalls] the hull colliders give {bounds.size:F2} from {count} collider(s) - using the measured hull.");
             count = 0;
             return FallbackHull;

@@ -71,13 +71,13 @@ internal static class RvMobile
         box = default;
         if (r == null || model == null) return false;
         MeshFilter mf = r.GetComponent<MeshFilter>();
-        bool mesh = mf != null && mf.sharedMesh != null && !r.isPartOfStaticBatch;
-        Bounds src = mesh ? mf!.sharedMesh.bounds : r.bounds;
+        bool fromMesh = mf != null && mf.sharedMesh != null && !r.isPartOfStaticBatch;
+        Bounds src = fromMesh ? mf!.sharedMesh.bounds : r.bounds;
         if (src.size == Vector3.zero) return false;
         for (int i = 0; i < 8; i++)
         {
             Vector3 c = new((i & 1) == 0 ? src.min.x : src.max.x, (i & 2) == 0 ? src.min.y : src.max.y, (i & 4) == 0 ? src.min.z : src.max.z);
-            Vector3 p = model.InverseTransformPoint(mesh ? r.transform.TransformPoint(c) : c);
+            Vector3 p = model.InverseTransformPoint(fromMesh ? r.transform.TransformPoint(c) : c);
             if (i == 0) box = new Bounds(p, Vector3.zero); else box.Encapsulate(p);
         }
         return true;

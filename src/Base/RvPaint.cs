@@ -180,12 +180,12 @@ internal static class RvPaint
         // Both paints are sent, not just the one that changed.
         if (NetworkBus.Online && NetworkBus.IsServer) Broadcast();
         Core.Log.Msg($"[Paint] RV {(trim ? "trim" : "paint")} {(value.Length == 0 ? "back to stock" : value)} ({why}).");
-        var chs = RvMobile.Chassis;
-        if (chs != null) {
+        var chassis = RvMobile.Chassis;
+        if (chassis != null) {
             // Only when the chassis does not hold the value already.
-            if ((ChassisApi.GetTuning(chs, KeyOf(trim)) ?? "") != value) {
+            if ((ChassisApi.GetTuning(chassis, KeyOf(trim)) ?? "") != value) {
                 _storing = true;
-                try { ChassisApi.SetTuning(chs, KeyOf(trim), value.Length == 0 ? null! : value); }
+                try { ChassisApi.SetTuning(chassis, KeyOf(trim), value.Length == 0 ? null! : value); }
                 finally { _storing = false; }
             }
         }

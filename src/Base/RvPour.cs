@@ -78,8 +78,8 @@ namespace RVRepairVan.Base
             // one. Example: world 70, reference 60, threshold 65 gives a shift of 10 and a
             // threshold of 75, and 70 < 75 just as 60 < 65.
             Vector3 axis = p.forward;
-            Vector3 reckoned = away * Vector3.up;
-            float shift = Vector3.Angle(Vector3.up, axis) - Vector3.Angle(reckoned, axis);
+            Vector3 floorUp = away * Vector3.up;
+            float shift = Vector3.Angle(Vector3.up, axis) - Vector3.Angle(floorUp, axis);
             // Kept so the postfix can put the exact prior value back once UpdatePouring returns.
             float original = m.AngleFromUpToPour;
             m.AngleFromUpToPour = original + shift;
@@ -87,7 +87,7 @@ namespace RVRepairVan.Base
             // it pours.
             if (_noted.Add(m.Pointer))
                 Core.Log.Msg("[Pour] '" + m.name + "' pours as at home on the tilted RV floor (floor tilt "
-                    + Vector3.Angle(reckoned, Vector3.up).ToString("F1") + " deg, pour angle "
+                    + Vector3.Angle(floorUp, Vector3.up).ToString("F1") + " deg, pour angle "
                     + original.ToString("F1") + " deg against the RV).");
             return original;
         }

@@ -18,7 +18,7 @@ internal static class RvRedraw
 {
     private sealed class Part
     {
-        public Renderer R = null!;
+        public Renderer Renderer = null!;
         public Mesh Mesh = null!;
         public int FirstSubMesh;
         public Matrix4x4 Root; // batch root space -> world, at home
@@ -41,7 +41,7 @@ internal static class RvRedraw
             MeshFilter mf = r.GetComponent<MeshFilter>();
             if (mr == null || mf == null || mf.sharedMesh == null) continue;
             Transform root = r.staticBatchRootTransform;
-            _parts.Add(new Part { R = r, Mesh = mf.sharedMesh, FirstSubMesh = mr.subMeshStartIndex, Root = root != null ? root.localToWorldMatrix : Matrix4x4.identity });
+            _parts.Add(new Part { Renderer = r, Mesh = mf.sharedMesh, FirstSubMesh = mr.subMeshStartIndex, Root = root != null ? root.localToWorldMatrix : Matrix4x4.identity });
             r.forceRenderingOff = true;
         }
         if (_parts.Count > 0) _loop = MelonCoroutines.Start(Draw(model));
@@ -54,7 +54,7 @@ internal static class RvRedraw
         if (_loop != null) MelonCoroutines.Stop(_loop);
         _loop = null;
         foreach (Part p in _parts)
-            if (p.R != null) p.R.forceRenderingOff = false;
+            if (p.Renderer != null) p.Renderer.forceRenderingOff = false;
         _parts.Clear();
     }
 
@@ -66,13 +66,13 @@ internal static class RvRedraw
             foreach (Part p in _parts)
             {
                 // A part switched off or hidden (the bodyshop's camera, a removed interior part) is not drawn.
-                if (p.R == null || !p.R.enabled || !p.R.gameObject.activeInHierarchy) continue;
-                Matrix4x4 m = follow * RvSteps.Offset(p.R) * RvChassis.Offset(p.R) * RvWheels.Offset(p.R) * p.Root;
-                var materials = p.R.sharedMaterials;
+                if (p.Renderer == null || !p.Renderer.enabled || !p.Renderer.gameObject.activeInHierarchy) continue;
+                Matrix4x4 m = follow * RvSteps.Offset(p.Renderer) * RvChassis.Offset(p.Renderer) * RvWheels.Offset(p.Renderer) * p.Root;
+                var materials = p.Renderer.sharedMaterials;
                 // Submesh i of the part is at FirstSubMesh + i inside the combined mesh.
                 for (int i = 0; i < materials.Length; i++)
                     if (materials[i] != null && p.FirstSubMesh + i < p.Mesh.subMeshCount)
-                        Graphics.DrawMesh(p.Mesh, m, materials[i], p.R.gameObject.layer, null, p.FirstSubMesh + i);
+                        Graphics.DrawMesh(p.Mesh, m, materials[i], p.Renderer.gameObject.layer, null, p.FirstSubMesh + i);
             }
             yield return null;
         }

@@ -34,7 +34,7 @@ namespace RVRepairVan.Base
         /// </summary>
         static IntPtr _chassisPtr;
 
-        static bool _have;
+        static bool _havePrevious;
         static Matrix4x4 _prevInv;
         static float _prevYaw;
         static bool _onBoard;
@@ -45,12 +45,12 @@ namespace RVRepairVan.Base
         /// <summary>The player's controller is being kept clear of the van.</summary>
         internal static bool Ignoring => _ignoring;
 
-        static bool _cam;
+        static bool _cameraPinned;
         static Vector3 _camFrom, _camTo;
         static Quaternion _camFromRot, _camToRot;
         static float _camStart, _camLerp;
         /// <summary>The camera is hung on the RV and follows it.</summary>
-        internal static bool CameraPinned => _cam;
+        internal static bool CameraPinned => _cameraPinned;
 
         static int _lateFailures;
         static bool _healedOnce;
@@ -60,10 +60,10 @@ namespace RVRepairVan.Base
         internal static void Reset()
         {
             _chassisPtr = IntPtr.Zero;
-            _cam = false;
+            _cameraPinned = false;
             // Every state flag goes off together, so nothing carries the rider, pins the camera or
             // ignores collisions until boarding binds a van again.
-            bool off = false; _ignoring = off; _onBoard = off; _have = off;
+            bool off = false; _ignoring = off; _onBoard = off; _havePrevious = off;
             _ignoringPlayers.Clear();
         }
 
@@ -112,7 +112,7 @@ namespace RVRepairVan.Base
         {
             // This is cleared before any early return, so AfterCameraOverride hangs the camera
             // only when this call reached the end.
-            _cam = false;
+            _cameraPinned = false;
 
             LandVehicle c = RvMobile.Chassis;
             Player local = Player.Local;
@@ -149,7 +149,7 @@ namespace RVRepairVan.Base
             _camToRot = inv * rot;
             _camStart = Time.time;
             _camLerp = lerpTime;
-            _cam = true;
+            _cameraPinned = true;
             Core.Log.Msg("[Ride] station camera pinned to the RV at chassis-local " +
                 _camTo.ToString("F2") + ".");
         }
@@ -160,14 +160,14 @@ namespace RVRepairVan.Base
         /// </summary>
         internal static void AfterCameraOverride(PlayerCamera pc)
         {
-            if (!_cam)
+            if (!_cameraPinned)
             {
                 return;
             }
             LandVehicle c = RvMobile.Chassis;
             if (c == null || pc == null)
             {
-                _cam = false;
+                _cameraPinned = false;
                 Core.Log.Warning("[Ride] station camera: chassis or camera gone before pinning.");
                 return;
             }
@@ -201,7 +201,7 @@ namespace RVRepairVan.Base
             if (pc == null || !pc.transformOverriden || !parentOk
                 || (local != null && local.CurrentVehicle != null))
             {
-                _cam = false;
+                _cameraPinned = false;
                 ReleaseCamera(ct);
                 Core.Log.Msg("[Ride] station camera released.");
                 return;

@@ -24,23 +24,23 @@ namespace RVRepairVan.Base
                 if (chassis == null || local == null || movement == null || movement.transform != local.transform)
                 {
                     if (_onBoard) SetOnBoard(local, chassis, false);
-                    if (chassis == null && _chassisPtr != IntPtr.Zero) { _chassisPtr = IntPtr.Zero; _have = false; }
+                    if (chassis == null && _chassisPtr != IntPtr.Zero) { _chassisPtr = IntPtr.Zero; _havePrevious = false; }
                     if (chassis == null) RvRiders.Send(false, null);
                     return;
                 }
-                if (chassis.Pointer != _chassisPtr) { _chassisPtr = chassis.Pointer; _have = false; }
+                if (chassis.Pointer != _chassisPtr) { _chassisPtr = chassis.Pointer; _havePrevious = false; }
                 Transform rv = chassis.transform;
                 Matrix4x4 now = rv.localToWorldMatrix;
                 float yaw = Yaw(rv);
                 bool seated = local.CurrentVehicle != null;
                 bool onBoard = !seated && RvMobile.Inside(local.transform.position, NearMargin);
                 if (onBoard != _onBoard) SetOnBoard(local, chassis, onBoard);
-                if (_onBoard && _have) Carry(movement.transform, local, now, yaw);
-                if (_cam) PinCamera(rv);
+                if (_onBoard && _havePrevious) Carry(movement.transform, local, now, yaw);
+                if (_cameraPinned) PinCamera(rv);
                 RvRiders.Send(_onBoard, rv);
                 _prevInv = now.inverse;
                 _prevYaw = yaw;
-                _have = true;
+                _havePrevious = true;
                 _failures = 0;
             }
             catch (Exception e)

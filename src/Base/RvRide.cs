@@ -18,13 +18,13 @@ namespace RVRepairVan.Base
         private const float NearMargin = 1f;
 
         private static IntPtr _chassisPtr;
-        private static bool _have;
+        private static bool _havePrevious;
         private static Matrix4x4 _prevInv;
         private static float _prevYaw;
         private static bool _onBoard;
         private static bool _ignoring;
         private static int _failures;
-        private static bool _cam;
+        private static bool _cameraPinned;
         private static Vector3 _camFrom;
         private static Vector3 _camTo;
         private static Quaternion _camFromRot;
@@ -37,7 +37,7 @@ namespace RVRepairVan.Base
 
         internal static bool OnBoard => _onBoard;
         internal static bool Ignoring => _ignoring;
-        internal static bool CameraPinned => _cam;
+        internal static bool CameraPinned => _cameraPinned;
         /// <summary>
         /// Forgets the tracked chassis, clears the on-board, ignoring and camera-pin flags, and
         /// empties the set of players whose collisions are ignored.
@@ -45,7 +45,7 @@ namespace RVRepairVan.Base
         internal static void Reset()
         {
             _chassisPtr = IntPtr.Zero;
-            _ignoring = _onBoard = _have = _cam = false;
+            _ignoring = _onBoard = _havePrevious = _cameraPinned = false;
             _ignoringPlayers.Clear();
         }
 
@@ -87,7 +87,7 @@ namespace RVRepairVan.Base
             Quaternion rot, float lerpTime, bool keepParented)
         {
             // Cleared first so every early return below leaves the camera unpinned.
-            _cam = false;
+            _cameraPinned = false;
             LandVehicle chassis = RvMobile.Chassis;
             Player player = Player.Local;
             if (chassis == null || pc == null) return;
@@ -117,7 +117,7 @@ namespace RVRepairVan.Base
             _camToRot = inv * rot;
             _camStart = Time.time;
             _camLerp = lerpTime;
-            _cam = true;
+            _cameraPinned = true;
             Core.Log.Msg("[Ride] station camera pinned to the RV at chassis-local "
                 + _camTo.ToString("F2") + ".");
         }
@@ -129,11 +129,11 @@ namespace RVRepairVan.Base
         /// </summary>
         internal static void AfterCameraOverride(PlayerCamera pc)
         {
-            if (!_cam) return;
+            if (!_cameraPinned) return;
             LandVehicle chassis = RvMobile.Chassis;
             if (chassis == null || pc == null)
             {
-                _cam = false;
+                _cameraPinned = false;
                 Core.Log.Warning("[Ride] station camera: chassis or camera gone before pinning.");
                 return;
             }
@@ -151,7 +151,7 @@ namespace RVRepairVan.Base
             if (pc == null || !pc.transformOverriden || !parentedHere
                 || (player != null && player.CurrentVehicle != null))
             {
-                _cam = false;
+                _cameraPinned = false;
                 ReleaseCamera(ct);
                 Core.Log.Msg("[Ride] station camera released.");
                 return;

@@ -204,7 +204,7 @@ namespace RVRepairVan.Base
             {
                 return;
             }
-            LandVehicle c = RvMobile.Chassis;
+            LandVehicle chassis = RvMobile.Chassis;
             Il2CppSystem.Collections.Generic.List<Player> players = Player.PlayerList;
             try
             {
@@ -214,7 +214,7 @@ namespace RVRepairVan.Base
                     {
                         continue;
                     }
-                    if (c == null)
+                    if (chassis == null)
                     {
                         r.Have = false;       // the RV is back in its bay
                         Stop(r, "the RV is home");
@@ -261,7 +261,7 @@ namespace RVRepairVan.Base
 
                     // The stored chassis-local pose is applied in the van's current frame, so
                     // riders follow the van between poses.
-                    Transform ct = c.transform;
+                    Transform ct = chassis.transform;
                     who.transform.SetPositionAndRotation(
                         ct.TransformPoint(r.Drawn),
                         ct.rotation * Quaternion.Euler(0f, r.DrawnYaw, 0f));

@@ -140,7 +140,7 @@ internal static class RvSavePoint
                 Clone = copy,
                 Mesh = sm,
                 Materials = new Material[mats.Length],
-                FirstSubMesh = (int)mr.subMeshStartIndex, // combined-mesh submeshes belong to their batch's root
+                FirstSubMesh = mr.subMeshStartIndex, // combined-mesh submeshes belong to their batch's root
                 Layer = copy.gameObject.layer,
                 Bake = r.transform.worldToLocalMatrix * (batch != null ? batch.localToWorldMatrix : Matrix4x4.identity),
             });

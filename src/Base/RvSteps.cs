@@ -74,7 +74,7 @@ namespace RVRepairVan.Base
             // The inverse rest rotation turns world offsets into the model's own axes, so the side
             // test and depth below hold whichever way the van faces.
             var homeInv = Quaternion.Inverse(homeRot);
-            var box = default(UnityEngine.Bounds);
+            var box = default(Bounds);
             var any = false;
 
             // every renderer sizes the step; the static-batched ones are redrawn at the Offset matrix
@@ -111,21 +111,20 @@ namespace RVRepairVan.Base
 
             // moving - fold + slide
             {
-                var t = root;
                 // SlideLocal turns the world slide into the parent's space, so adding it to
                 // localPosition moves along the captured world direction. KeepTopLocal is a
                 // world-up offset in the same space, and ApplyMoving scales it by the eased
                 // progress.
                 var p = new Part
                 {
-                    T = t,
-                    LocalPos = t.localPosition, LocalScale = t.localScale, UpAxis = UpAxis(t),
-                    SlideLocal = t.parent.InverseTransformVector(_slideWorldHome),
+                    T = root,
+                    LocalPos = root.localPosition, LocalScale = root.localScale, UpAxis = UpAxis(root),
+                    SlideLocal = root.parent.InverseTransformVector(_slideWorldHome),
                     // shifts the step up as it folds, so its top edge stays where it was
-                    KeepTopLocal = t.parent.InverseTransformVector(Vector3.up * (box.max.y - t.position.y) * 0.8f)
+                    KeepTopLocal = root.parent.InverseTransformVector(Vector3.up * (box.max.y - root.position.y) * 0.8f)
                 };
                 if (p.UpAxis < 0)
-                    Core.Log.Warning($"[Steps] the step is tilted at home - it slides in without folding.");
+                    Core.Log.Warning("[Steps] the step is tilted at home - it slides in without folding.");
                 _moving.Add(p);
             }
 
@@ -141,7 +140,7 @@ namespace RVRepairVan.Base
             var body = model.Find("rv/Main");
             var r = body != null ? body.GetComponent<Renderer>() : null;
             if (r != null) return r.bounds.center;
-            Core.Log.Warning("[Steps] no renderer on '" + "rv/Main" + "' - the step slides towards the model's origin.");
+            Core.Log.Warning("[Steps] no renderer on 'rv/Main' - the step slides towards the model's origin.");
             return model.position;
         }
 
@@ -187,13 +186,13 @@ namespace RVRepairVan.Base
                 {
                     var k = Ease(_t);
                     // the pivot: the step's top plane at rest
-                    var T = new Vector3(0f, _topWorldHome, 0f);
+                    var pivot = new Vector3(0f, _topWorldHome, 0f);
                     // Read the product right to left: move the top plane to y 0, scale y, move it
                     // back, then slide. At k 0.5 the scale is 0.6, so a point 1 m under the top
                     // ends 0.6 m under it, and the step has slid half way.
-                    return Matrix4x4.Translate(_slideWorldHome * k) * Matrix4x4.Translate(T)
+                    return Matrix4x4.Translate(_slideWorldHome * k) * Matrix4x4.Translate(pivot)
                          * Matrix4x4.Scale(new Vector3(1f, Mathf.Lerp(1f, Folded, k), 1f))
-                         * Matrix4x4.Translate(-T);
+                         * Matrix4x4.Translate(-pivot);
                 }
             }
             return Matrix4x4.identity;

@@ -358,7 +358,7 @@ namespace RVRepairVan.Base
                 Part part = new Part
                 {
                     Renderer = renderer,
-                    T = renderer.transform,
+                    Transform = renderer.transform,
                     Mesh = mesh,
                     Materials = new Material[materials.Length],
                     FirstSubMesh = mr.subMeshStartIndex,
@@ -687,7 +687,7 @@ namespace RVRepairVan.Base
 
             foreach (Part part in _parts)
             {
-                if (part.T == null)
+                if (part.Transform == null)
                 {
                     continue;
                 }
@@ -695,7 +695,7 @@ namespace RVRepairVan.Base
                 // The mesh is the batched combined mesh, cached in the batch root's space. Bake
                 // maps it from root space into the part's space, so multiplying by the part's
                 // current localToWorld draws it at the swung pose.
-                Matrix4x4 root = part.T.localToWorldMatrix * part.Bake;
+                Matrix4x4 root = part.Transform.localToWorldMatrix * part.Bake;
 
                 for (int m = 0; m < part.Materials.Length; m++)
                 {
@@ -714,7 +714,7 @@ namespace RVRepairVan.Base
         private sealed class Part
         {
             public Renderer Renderer;
-            public Transform T;
+            public Transform Transform;
             public Mesh Mesh;
             public Material[] Materials;
             public int FirstSubMesh;

@@ -117,7 +117,7 @@ namespace RVRepairVan.Base
                 // progress.
                 var p = new Part
                 {
-                    T = root,
+                    Transform = root,
                     LocalPos = root.localPosition, LocalScale = root.localScale, UpAxis = UpAxis(root),
                     SlideLocal = root.parent.InverseTransformVector(_slideWorldHome),
                     // shifts the step up as it folds, so its top edge stays where it was
@@ -229,10 +229,10 @@ namespace RVRepairVan.Base
             var k = Ease(_t);
             foreach (var p in _moving)
             {
-                if (p.T == null) continue;
+                if (p.Transform == null) continue;
                 if (p.UpAxis < 0)
                 {
-                    p.T.localPosition = p.LocalPos + p.SlideLocal * k;
+                    p.Transform.localPosition = p.LocalPos + p.SlideLocal * k;
                     continue;
                 }
                 // The scale starts from the captured LocalScale each frame rather than the current
@@ -241,8 +241,8 @@ namespace RVRepairVan.Base
                 // For example, at k 1 on axis 1 with a captured y scale of 1, the scale becomes
                 // 0.2.
                 s[p.UpAxis] *= Mathf.Lerp(1f, Folded, k);
-                p.T.localScale = s;
-                p.T.localPosition = p.LocalPos + p.SlideLocal * k + p.KeepTopLocal * k;
+                p.Transform.localScale = s;
+                p.Transform.localPosition = p.LocalPos + p.SlideLocal * k + p.KeepTopLocal * k;
             }
         }
 
@@ -261,13 +261,13 @@ namespace RVRepairVan.Base
             var back = 0;
             foreach (var p in _moving)
             {
-                if (p.T == null) continue;
+                if (p.Transform == null) continue;
                 try
                 {
                     // This puts the part back to its captured pose; a destroyed transform has
                     // already been skipped by the null check above.
-                    p.T.localPosition = p.LocalPos;
-                    p.T.localScale = p.LocalScale;
+                    p.Transform.localPosition = p.LocalPos;
+                    p.Transform.localScale = p.LocalScale;
                     back++;
                 }
                 catch (Exception e) { Core.Log.Warning($"[Steps] setting the step back failed: {e.Message}"); }
@@ -290,7 +290,7 @@ namespace RVRepairVan.Base
 
         private sealed class Part
         {
-            public Transform T;
+            public Transform Transform;
             public Vector3 LocalPos, LocalScale, SlideLocal, KeepTopLocal;
             public int UpAxis = -1; // -1: slide only, no fold (tilted step); 0..2: fold that local axis
         }

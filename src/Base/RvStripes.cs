@@ -99,14 +99,14 @@ namespace RVRepairVan.Base
                 // The mesh is shared rather than copied, so the layer covers exactly the shell's
                 // triangles and UVs.
                 f.sharedMesh = filter.sharedMesh;
-                var r2 = go.AddComponent<MeshRenderer>();
+                var stripes = go.AddComponent<MeshRenderer>();
                 // The layer gets a single material, so Unity draws only the mesh's first submesh
                 // with it.
-                r2.sharedMaterials = new Il2CppReferenceArray<Material>(new[] { Layer(src, mask) });
-                r2.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off; // the shell casts it already
+                stripes.sharedMaterials = new Il2CppReferenceArray<Material>(new[] { Layer(src, mask) });
+                stripes.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off; // the shell casts it already
                 _failedFor = IntPtr.Zero;
                 Core.Log.Msg($"[Stripes] stripe layer built on the shell ({mask.width}x{mask.height} mask).");
-                return r2;
+                return stripes;
             }
             catch (Exception e)
             {

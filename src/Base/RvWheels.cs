@@ -7,7 +7,6 @@ using Il2CppScheduleOne.Vehicles;
 
 namespace RVRepairVan.Base;
 
-[SourceNotice(SourceNotice.Short)]
 /// <summary>
 /// The repaired RV drives on the chassis' wheel colliders, drawn with the RV's own tyres.
 /// <para>
@@ -16,6 +15,7 @@ namespace RVRepairVan.Base;
 /// the chassis travelled and turn with the steering.
 /// </para>
 /// </summary>
+[SourceNotice(SourceNotice.Short)]
 internal static class RvWheels
 {
     /// <summary>
@@ -42,7 +42,7 @@ internal static class RvWheels
 
     private sealed class Tyre
     {
-        public Renderer? R;
+        public Renderer? Renderer;
         /// <summary>
         /// Static-batched tyres cannot be moved. Their Motion is still worked out, but their
         /// transform is never written.
@@ -61,7 +61,7 @@ internal static class RvWheels
     /// <summary>One wheel of the chassis and the spot its RV tyres share.</summary>
     private sealed class Axle
     {
-        public WheelCollider? W;
+        public WheelCollider? Wheel;
         public Vector3 Rest;   // the RV tyres stand here, in chassis space
         public Vector3 Centre; // the wheel collider's centre when it was placed
         public float Radius;
@@ -137,7 +137,7 @@ internal static class RvWheels
             Transform transform = renderer.transform;
             var tyre = new Tyre
             {
-                R = renderer,
+                Renderer = renderer,
                 Static = renderer.isPartOfStaticBatch,
                 Centre = toHome * (bounds.center - homePos),
                 Radius = bounds.extents.y,
@@ -255,7 +255,7 @@ internal static class RvWheels
                 growth += wheel.radius / oldRadius;
             }
 
-            var axle = new Axle { W = wheel, Rest = rest, Centre = wheel.center, Radius = radius };
+            var axle = new Axle { Wheel = wheel, Rest = rest, Centre = wheel.center, Radius = radius };
             _axles.Add(axle);
             foreach (Tyre tyre in over)
             {
@@ -368,7 +368,7 @@ internal static class RvWheels
 
         foreach (Tyre tyre in _tyres)
         {
-            if (tyre.Static || tyre.R == null)
+            if (tyre.Static || tyre.Renderer == null)
             {
                 continue;
             }
@@ -377,8 +377,8 @@ internal static class RvWheels
             // cleared.
             try
             {
-                tyre.R.transform.localPosition = tyre.LocalPos;
-                tyre.R.transform.localRotation = tyre.LocalRot;
+                tyre.Renderer.transform.localPosition = tyre.LocalPos;
+                tyre.Renderer.transform.localRotation = tyre.LocalRot;
             }
             catch (System.Exception e)
             {
@@ -413,7 +413,7 @@ internal static class RvWheels
     {
         foreach (Tyre tyre in _tyres)
         {
-            if (tyre.Static && tyre.R != null && r != null && tyre.R.Pointer == r.Pointer)
+            if (tyre.Static && tyre.Renderer != null && r != null && tyre.Renderer.Pointer == r.Pointer)
             {
                 Matrix4x4 home = Matrix4x4.TRS(_homePos, _homeRot, Vector3.one);
                 return home * tyre.Motion * home.inverse;
@@ -476,7 +476,7 @@ internal static class RvWheels
         Quaternion toLocal = Quaternion.Inverse(body.rotation);
         foreach (Axle axle in _axles)
         {
-            if (axle.W == null)
+            if (axle.Wheel == null)
             {
                 continue;
             }
@@ -484,9 +484,9 @@ internal static class RvWheels
             Matrix4x4 motion;
             // The local driver's colliders give a live pose. Otherwise the pose is rebuilt from
             // travel, steering and suspension.
-            if (driving && axle.W.enabled)
+            if (driving && axle.Wheel.enabled)
             {
-                axle.W.GetWorldPose(out Vector3 wheelPos, out Quaternion wheelRot);
+                axle.Wheel.GetWorldPose(out Vector3 wheelPos, out Quaternion wheelRot);
                 Vector3 shift = body.InverseTransformPoint(wheelPos) - axle.Rest;
                 motion = Matrix4x4.Translate(axle.Rest + shift) * Matrix4x4.Rotate(toLocal * wheelRot) * Matrix4x4.Translate(-axle.Rest);
             }
@@ -495,8 +495,8 @@ internal static class RvWheels
                 // Roll in degrees is distance over radius: 1 m on a 0.5 m tyre turns it about
                 // 114.6°. Repeat keeps it in 0 to 360.
                 axle.Roll = Mathf.Repeat(axle.Roll + travelled / axle.Radius * Mathf.Rad2Deg, 360f);
-                Quaternion turn = Quaternion.AngleAxis(axle.W.steerAngle, Vector3.up) * Quaternion.AngleAxis(axle.Roll, Vector3.right);
-                Vector3 travel = body.InverseTransformVector(axle.W.transform.TransformVector(axle.W.center - axle.Centre));
+                Quaternion turn = Quaternion.AngleAxis(axle.Wheel.steerAngle, Vector3.up) * Quaternion.AngleAxis(axle.Roll, Vector3.right);
+                Vector3 travel = body.InverseTransformVector(axle.Wheel.transform.TransformVector(axle.Wheel.center - axle.Centre));
                 motion = Matrix4x4.Translate(axle.Rest + travel) * Matrix4x4.Rotate(turn) * Matrix4x4.Translate(-axle.Rest);
             }
 
@@ -510,14 +510,14 @@ internal static class RvWheels
                 Vector3 offset = tyre.Centre - axle.Rest;
                 // Moves the pivot from the axle's rest point to this tyre's own centre.
                 tyre.Motion = Matrix4x4.Translate(offset) * motion * Matrix4x4.Translate(-offset);
-                if (tyre.Static || tyre.R == null)
+                if (tyre.Static || tyre.Renderer == null)
                 {
                     continue;
                 }
 
                 Vector3 tyrePos = tyre.Motion.MultiplyPoint3x4(tyre.RestPos);
                 Quaternion tyreRot = tyre.Motion.rotation * tyre.RestRot;
-                tyre.R.transform.SetPositionAndRotation(body.TransformPoint(tyrePos), body.rotation * tyreRot);
+                tyre.Renderer.transform.SetPositionAndRotation(body.TransformPoint(tyrePos), body.rotation * tyreRot);
             }
         }
     }

@@ -18,7 +18,7 @@ namespace RVRepairVan.Base;
 internal static class RvInterior
 {
     private const string InteriorPath = "rv/Main/Interior";
-    private const int GearBit = 65536;
+    internal const int GearBit = 65536;
 
     internal static readonly RvPart[] Parts =
     {

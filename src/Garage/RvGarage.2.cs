@@ -41,9 +41,9 @@ internal static class RvGarage
     /// <summary>A shell piece drawn see-through, with what it had before.</summary>
     private sealed class GhostedShell
     {
-        internal Renderer R;
+        internal Renderer Renderer;
         internal Material[] Original;
-        internal Material[] Mine;
+        internal Material[] Clones;
         internal UnityEngine.Rendering.ShadowCastingMode Shadows;
         internal Mesh Mesh;
         internal int Layer;
@@ -231,7 +231,7 @@ internal static class RvGarage
         if (!RepairStateStore.GetRepaired()) return L10n.T("Repair the RV first.");
         // XOR flips that one bit of Removed, so each press toggles; Unlocked is passed through
         // unchanged, so the gear is never marked paid.
-        RvInterior.HostSet(RvInterior.Unlocked, RvInterior.Removed ^ 65536, "cook gear " + (RvInterior.GearRemoved ? "hung back" : "taken out") + " at the bodyshop");
+        RvInterior.HostSet(RvInterior.Unlocked, RvInterior.Removed ^ RvInterior.GearBit, "cook gear " + (RvInterior.GearRemoved ? "hung back" : "taken out") + " at the bodyshop");
         return null;
     }
 
@@ -418,18 +418,18 @@ internal static class RvGarage
         {
             try
             {
-                if (g.R == null) continue;
+                if (g.Renderer == null) continue;
                 // A piece with a mesh was only switched off and drawn by DrawGhosts, so switching
                 // it back on is enough; a batched piece wore the copies and needs its own
                 // materials and shadows back.
-                if (g.Mesh != null) g.R.enabled = true;
+                if (g.Mesh != null) g.Renderer.enabled = true;
                 else
                 {
-                    g.R.sharedMaterials = g.Original;
-                    g.R.shadowCastingMode = g.Shadows;
+                    g.Renderer.sharedMaterials = g.Original;
+                    g.Renderer.shadowCastingMode = g.Shadows;
                     // Batched pieces need the refresh after their materials change, here as in
                     // Ghost.
-                    RvMobile.RefreshStatic(g.R);
+                    RvMobile.RefreshStatic(g.Renderer);
                 }
                 restored++;
             }
@@ -440,7 +440,7 @@ internal static class RvGarage
             finally
             {
                 // The see-through copies are destroyed whether or not the restore worked.
-                foreach (var mat in g.Mine)
+                foreach (var mat in g.Clones)
                     if (mat != null) UnityEngine.Object.Destroy(mat);
             }
         }
@@ -469,7 +469,7 @@ internal static class RvGarage
             return false;
         }
 
-        var g = new GhostedShell { R = r, Original = r.sharedMaterials, Shadows = r.shadowCastingMode, Layer = r.gameObject.layer };
+        var g = new GhostedShell { Renderer = r, Original = r.sharedMaterials, Shadows = r.shadowCastingMode, Layer = r.gameObject.layer };
         // A statically batched renderer's MeshFilter does not give its own mesh to draw, so
         // batched pieces get the copies on the renderer instead.
         if (!r.isPartOfStaticBatch)
@@ -481,13 +481,13 @@ internal static class RvGarage
             if (g.Mesh == null) { Core.Log.Warning("[Garage] shell piece " + r.gameObject.name + " has no mesh to draw - it stays solid."); return false; }
         }
 
-        g.Mine = new Material[g.Original.Length];
-        for (var i = 0; i < g.Mine.Length; i++) g.Mine[i] = SeeThrough(g.Original[i]);
+        g.Clones = new Material[g.Original.Length];
+        for (var i = 0; i < g.Clones.Length; i++) g.Clones[i] = SeeThrough(g.Original[i]);
         // A piece with a mesh is switched off and drawn below; a batched one wears the copies itself.
         if (g.Mesh != null) r.enabled = false;
 	        else
 	        {
-	            r.sharedMaterials = g.Mine;
+	            r.sharedMaterials = g.Clones;
 	            r.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
 	            RvMobile.RefreshStatic(r);
 	        }
@@ -510,13 +510,13 @@ internal static class RvGarage
         {
             foreach (var g in _ghosts)
             {
-                if (g.Mesh == null || g.R == null) continue;
-                var m = g.R.transform.localToWorldMatrix;
+                if (g.Mesh == null || g.Renderer == null) continue;
+                var m = g.Renderer.transform.localToWorldMatrix;
                 // The count stops at whichever is smaller, the copies or the submeshes, so neither
                 // index runs past its end.
-                for (var i = 0; i < g.Mine.Length && i < g.Mesh.subMeshCount; i++)
+                for (var i = 0; i < g.Clones.Length && i < g.Mesh.subMeshCount; i++)
                 {
-                    try { Graphics.DrawMesh(g.Mesh, m, g.Mine[i], g.Layer, null, i, null, false, true); }
+                    try { Graphics.DrawMesh(g.Mesh, m, g.Clones[i], g.Layer, null, i, null, false, true); }
                     catch (Exception e) { if (failures++ == 0) Core.Log.Error("[Garage] drawing the see-through shell failed: " + e.Message); }
                 }
             }
@@ -556,7 +556,6 @@ internal static class RvGarage
     /// <summary>The piece's box in the model's own space, from <see cref="RvMobile.ModelBox"/>.</summary>
     private static bool LocalBox(Transform model, Renderer r, out Bounds box)
     {
-        if (RvMobile.ModelBox(r, model, out box)) return true;
-        return false;
+        return RvMobile.ModelBox(r, model, out box);
     }
 }

@@ -163,11 +163,8 @@ namespace RVRepairVan.Garage
 
         private static IEnumerable<BodyshopEntry> InteriorEntries(LandVehicle v)
         {
-            foreach (RvPart part in RvInterior.Parts)
+            foreach (RvPart p in RvInterior.Parts)
             {
-                // Each entry's callbacks capture this per-part copy, so each entry acts on its own
-                // part.
-                RvPart p = part;
                 // Id is the lowercased enum name; Blocked and ApplyPart both ask
                 // RvBuildGrid.RefitBlocked, and ApplyPart hands back its non-null text as the
                 // result.
@@ -222,7 +219,7 @@ namespace RVRepairVan.Garage
             if (!RepairStateStore.GetRepaired()) return L10n.T("Repair the RV first.");
             // The flag rides the same host message the furniture does; only the bit differs.
             RvInterior.HostSet(RvInterior.Unlocked,
-                RvInterior.Removed ^ 65536,
+                RvInterior.Removed ^ RvInterior.GearBit,
                 "cook gear " + (RvInterior.GearRemoved ? "hung back" : "taken out") + " at the bodyshop");
             return null;
         }
@@ -348,13 +345,13 @@ namespace RVRepairVan.Garage
         /// clones we draw the same piece with, so it can be given back untouched.
         private sealed class GhostedShell
         {
-            internal Renderer R;
+            internal Renderer Renderer;
             /// <summary>
             /// ShowShell puts Original and Shadows back on a statically batched piece and destroys
-            /// every clone in Mine.
+            /// every clone in Clones.
             /// </summary>
             internal Material[] Original;
-            internal Material[] Mine;
+            internal Material[] Clones;
             internal ShadowCastingMode Shadows;
             // Set for pieces outside a static batch: the renderer is switched off and
             // its mesh drawn with the see-through materials each frame.
@@ -452,15 +449,15 @@ namespace RVRepairVan.Garage
             {
                 try
                 {
-                    if (s.R == null) continue;
+                    if (s.Renderer == null) continue;
                     // Mesh-drawn pieces only need their renderer back on; their own materials were
                     // never replaced.
-                    if (s.Mesh != null) s.R.enabled = true;
+                    if (s.Mesh != null) s.Renderer.enabled = true;
                     else
                     {
-                        s.R.sharedMaterials = s.Original;
-                        s.R.shadowCastingMode = s.Shadows;
-                        RvMobile.RefreshStatic(s.R);
+                        s.Renderer.sharedMaterials = s.Original;
+                        s.Renderer.shadowCastingMode = s.Shadows;
+                        RvMobile.RefreshStatic(s.Renderer);
                     }
                     ghosts++;
                 }
@@ -469,7 +466,7 @@ namespace RVRepairVan.Garage
                 {
                     // Clones are destroyed in finally, so they go even when restoring the renderer
                     // throws.
-                    foreach (Material m in s.Mine)
+                    foreach (Material m in s.Clones)
                         if (m != null) UnityEngine.Object.Destroy(m);
                 }
             }
@@ -499,7 +496,7 @@ namespace RVRepairVan.Garage
             // changes.
             var s = new GhostedShell
             {
-                R = r,
+                Renderer = r,
                 Original = r.sharedMaterials,
                 Shadows = r.shadowCastingMode,
                 Layer = r.gameObject.layer
@@ -519,13 +516,13 @@ namespace RVRepairVan.Garage
             }
             // One clone per material slot, index for index, so sub-mesh i is drawn with the clone
             // of slot i.
-            s.Mine = new Material[s.Original.Length];
-            for (int i = 0; i < s.Mine.Length; i++) s.Mine[i] = SeeThrough(s.Original[i]);
+            s.Clones = new Material[s.Original.Length];
+            for (int i = 0; i < s.Clones.Length; i++) s.Clones[i] = SeeThrough(s.Original[i]);
             if (s.Mesh != null) r.enabled = false;
             else
             {   // a statically batched piece takes the see-through materials in its own
                 // slots, without shadows; ShowShell gives its materials and shadows back
-                r.sharedMaterials = s.Mine;
+                r.sharedMaterials = s.Clones;
                 r.shadowCastingMode = ShadowCastingMode.Off;
                 RvMobile.RefreshStatic(r);
             }
@@ -548,19 +545,19 @@ namespace RVRepairVan.Garage
             {
                 foreach (GhostedShell s in _ghosts)
                 {
-                    if (s.Mesh == null || s.R == null) continue;
+                    if (s.Mesh == null || s.Renderer == null) continue;
                     // The matrix is read each frame, so the clone follows the renderer if the RV
                     // moves while the menu is open.
-                    Matrix4x4 world = s.R.transform.localToWorldMatrix;
+                    Matrix4x4 world = s.Renderer.transform.localToWorldMatrix;
                     // Draws as many sub-meshes as there are both clones and sub-meshes: three
                     // materials on a two-part mesh draw two.
-                    for (int sub = 0; sub < s.Mine.Length && sub < s.Mesh.subMeshCount; sub++)
+                    for (int sub = 0; sub < s.Clones.Length && sub < s.Mesh.subMeshCount; sub++)
                     {
                         try
                         {
                             // No camera is given, so every camera draws it; it casts no shadow but
                             // still receives shadows.
-                            Graphics.DrawMesh(s.Mesh, world, s.Mine[sub], s.Layer,
+                            Graphics.DrawMesh(s.Mesh, world, s.Clones[sub], s.Layer,
                                 null, sub, null, false, true);
                         }
                         catch (Exception e)
@@ -608,8 +605,7 @@ namespace RVRepairVan.Garage
         /// measured against these).
         private static bool LocalBox(Transform model, Renderer r, out Bounds box)
         {
-            if (RvMobile.ModelBox(r, model, out box)) return true;
-            return false;
+            return RvMobile.ModelBox(r, model, out box);
         }
     }
 

@@ -13,10 +13,7 @@ namespace RVRepairVan.Persistence
     /// </summary>
     public class RepairSave : Saveable
     {
-        /// <summary>
-        /// Load, create and the guard write the number 2 directly, so a new format has to change
-        /// those places too.
-        /// </summary>
+        /// <summary>The format load, create and the guard write.</summary>
         internal const int CurrentFormat = 2;
 
         public RepairSave() { Instance = this; }
@@ -163,7 +160,7 @@ namespace RVRepairVan.Persistence
             // again.
             if (format < 2) RVRepairVan.Base.RvInterior.MigrateGut(_state);
 
-            _state.Format = 2;
+            _state.Format = CurrentFormat;
 
             _state.Stage = Quests.Questline.StageForLoad(_state.Repaired, _state.Stage);
 
@@ -233,9 +230,9 @@ namespace RVRepairVan.Persistence
                 return;
             }
 
-            // Format 2 is set at once, so the first load of this save does not take it for an old
+            // The current format is set at once, so the first load of this save does not take it for an old
             // per-field save.
-            _state = new State { Format = 2 };
+            _state = new State { Format = CurrentFormat };
             ClearOldFields(); // a fresh save: no old per-field value may migrate
             // This marks the state as in use, so a later OnCreated keeps it.
             Loaded = true;

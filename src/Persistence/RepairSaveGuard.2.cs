@@ -84,7 +84,7 @@ namespace RVRepairVan.Persistence
                 RepairSave.State salvaged = Salvage(json, out kept);
                 // Without Format 2, the next load would see format 0 and replace the salvaged
                 // values with old-file values or defaults.
-                salvaged.Format = 2; // written with the fields it read - the next load reads that
+                salvaged.Format = RepairSave.CurrentFormat; // written with the fields it read - the next load reads that
                 File.WriteAllText(path, JsonConvert.SerializeObject(salvaged, Formatting.Indented));
                 Core.Log.Error("[State] " + StateFile + " is damaged (" + e.Message + "). Kept " + kept
                     + " value(s) from before the damage, the rest starts from defaults." + " The damaged file is saved as "

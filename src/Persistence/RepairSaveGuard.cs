@@ -100,7 +100,7 @@ namespace RVRepairVan.Persistence
                 string broken = Backup(path);
                 State salvaged = Salvage(json, out int found);
                 // Salvage never sets Format, so it is set here before the file is rewritten.
-                salvaged.Format = 2;
+                salvaged.Format = CurrentFormat;
                 File.WriteAllText(path, JsonConvert.SerializeObject(salvaged, Formatting.Indented));
                 Core.Log.Error($"[State] {StateFile} is damaged ({e.Message}). Kept {found} value(s) from before the damage, " +
                     $"the rest starts from defaults. The damaged file is saved as {Path.GetFileName(broken)}.");

@@ -75,18 +75,18 @@ internal static class BuildOutQuest
 		// floor is not, and the RV is in the garage.
 		bool driveReady = engine && !floor && RvGarage.InGarage();
 		Vector3 marcoPos = Questline.MarcoPosition();
-		qs.Set(StepAsk, asked ? QuestState.Completed : QuestState.Active, null, "marco_baron", marcoPos);
+		qs.Set(StepAsk, asked ? QuestState.Completed : QuestState.Active, null, Questline.MarcoId, marcoPos);
 		qs.Set(StepEngine, engine ? QuestState.Completed : asked ? QuestState.Active : QuestState.Inactive,
 			L10n.T("Have Marco put the engine in ({0})",
-				MoneyManager.FormatAmount((float)RvUpgrades.Price(RvUpgrade.Engine), false, false)),
-			"marco_baron", marcoPos);
+				MoneyManager.FormatAmount(RvUpgrades.Price(RvUpgrade.Engine), false, false)),
+			Questline.MarcoId, marcoPos);
 		// Once the floor is owned, Drive stays completed even if the RV has left the lot.
 		qs.Set(StepDrive, !engine ? QuestState.Inactive : floor || driveReady ? QuestState.Completed : QuestState.Active,
 			null, null, RvGarage.LotPoint(marcoPos));
 		qs.Set(StepFloor, floor ? QuestState.Completed : driveReady ? QuestState.Active : QuestState.Inactive,
 			L10n.T("Have Marco put in the workshop floor there ({0})",
-				MoneyManager.FormatAmount((float)RvUpgrades.Price(RvUpgrade.WorkshopFloor), false, false)),
-			"marco_baron", marcoPos);
+				MoneyManager.FormatAmount(RvUpgrades.Price(RvUpgrade.WorkshopFloor), false, false)),
+			Questline.MarcoId, marcoPos);
 	}
 
 	private static void Finish()
@@ -107,8 +107,8 @@ internal static class BuildOutQuest
 		yield return new WaitForSeconds(3f);
 		try
 		{
-			var q1 = QuestManager.GetQuestByName(Title);
-			if (q1 != null) { Core.Log.Msg($"[Quest] '{Title}' cancelled - QuestMode is Simple."); q1.Cancel(); }
+			var quest = QuestManager.GetQuestByName(Title);
+			if (quest != null) { Core.Log.Msg($"[Quest] '{Title}' cancelled - QuestMode is Simple."); quest.Cancel(); }
 		}
 		catch (Exception ex) { Core.Log.Warning($"[Quest] cancelling the leftover build-out quest failed: {ex.Message}"); }
 	}

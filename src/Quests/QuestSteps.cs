@@ -133,13 +133,13 @@ namespace RVRepairVan.Quests
 
             // Path 1: an NPC - set once per step, and again when the NPC changes.
             if (npcId != null) {
-                var mem = $"npc:{npcId}";
-                if (_markers.TryGetValue(key, out string mem0) && mem0 == mem) return;
+                var npcMark = $"npc:{npcId}";
+                if (_markers.TryGetValue(key, out string npcMarked) && npcMarked == npcMark) return;
 
                 NPC npc = NPC.Get(npcId);
                 // Memory is written only when pointing worked. A failed NPC falls through to the
                 // position, and the next call tries the NPC again.
-                if (npc != null && entry.SetPOIToNPC(npc)) { _markers[key] = mem; return; }
+                if (npc != null && entry.SetPOIToNPC(npc)) { _markers[key] = npcMark; return; }
             }
 
             // Path 2: a raw map position - only while there is a position to point at.
@@ -147,13 +147,13 @@ namespace RVRepairVan.Quests
 
             // Only x and z are kept, rounded: (10.4, 3, -7.6) gives "pos:10,-8". A point that
             // moves less than the rounding does not re-point the marker.
-            var track = $"pos:{Mathf.RoundToInt(point.x)},{Mathf.RoundToInt(point.z)}";
-            if (_markers.TryGetValue(key, out string track0) && track0 == track) return;
+            var posMark = $"pos:{Mathf.RoundToInt(point.x)},{Mathf.RoundToInt(point.z)}";
+            if (_markers.TryGetValue(key, out string posMarked) && posMarked == posMark) return;
 
             entry.POIPosition = point;
             // With an NPC given, the position is set but not remembered, so the NPC path stays
             // first in line on the next call.
-            if (npcId == null) _markers[key] = track;
+            if (npcId == null) _markers[key] = posMark;
         }
 
         // Which marker each step is pointing at, keyed by "title|index".

@@ -39,7 +39,7 @@ internal static class RvCargo
     {
         internal Rigidbody? Rb;
         internal Il2CppScheduleOne.PlayerTasks.Draggable? Drag;
-        internal RigidbodyInterpolation Was;
+        internal RigidbodyInterpolation OwnInterpolation;
     }
 
     /// <summary>
@@ -123,7 +123,7 @@ internal static class RvCargo
             // with its own interpolation back, as Release gives it.
             else if (!rb.transform.IsChildOf(t))
             {
-                rb.interpolation = kv.Value.Was;
+                rb.interpolation = kv.Value.OwnInterpolation;
                 _gone.Add(kv.Key);
             }
             else if (!rb.isKinematic)
@@ -196,9 +196,9 @@ internal static class RvCargo
             // The chassis body, kinematic bodies and bodies already on board are skipped.
             if (rb == null || rb.isKinematic || rb.Pointer == chassis.Rb.Pointer || _cargo.ContainsKey(rb.Pointer))
                 continue;
-            var c = new Cargo { Rb = rb, Drag = rb.GetComponent<Il2CppScheduleOne.PlayerTasks.Draggable>(), Was = rb.interpolation };
+            var c = new Cargo { Rb = rb, Drag = rb.GetComponent<Il2CppScheduleOne.PlayerTasks.Draggable>(), OwnInterpolation = rb.interpolation };
             // Interpolation is switched off while the item rides along; the old mode is kept in
-            // Was for Release.
+            // OwnInterpolation for Release.
             rb.interpolation = RigidbodyInterpolation.None;
             _cargo[rb.Pointer] = c;
             added++;
@@ -215,7 +215,7 @@ internal static class RvCargo
         {
             if (c.Rb != null && !c.Rb.WasCollected)
             {
-                c.Rb.interpolation = c.Was;
+                c.Rb.interpolation = c.OwnInterpolation;
                 released++;
             }
         }

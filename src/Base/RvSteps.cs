@@ -258,7 +258,6 @@ namespace RVRepairVan.Base
             // The loop is stopped first so it cannot write the pose again after it has been
             // restored.
             if (_loop != null) { MelonCoroutines.Stop(_loop); _loop = null; }
-            var back = 0;
             foreach (var p in _moving)
             {
                 if (p.Transform == null) continue;
@@ -268,7 +267,6 @@ namespace RVRepairVan.Base
                     // already been skipped by the null check above.
                     p.Transform.localPosition = p.LocalPos;
                     p.Transform.localScale = p.LocalScale;
-                    back++;
                 }
                 catch (Exception e) { Core.Log.Warning($"[Steps] setting the step back failed: {e.Message}"); }
             }

@@ -473,9 +473,8 @@ namespace RVRepairVan.Garage
             // Emptying the list ends DrawGhosts at its next check.
             _ghosts.Clear();
             if (_hidden.Count == 0 && ghosts == 0) return;
-            int back = 0;
             foreach (Renderer r in _hidden)
-                if (r != null) { r.enabled = true; back++; }
+                if (r != null) r.enabled = true;
             _hidden.Clear();
         }
 

@@ -33,7 +33,7 @@ internal static class RvSteps
     // the step's transform: folded by scaling and sliding it
     private sealed class Part
     {
-        public Transform T;
+        public Transform Transform;
         public Vector3 LocalPos;
         public Vector3 LocalScale;
         public int UpAxis = -1; // model-local axis along world up; -1 = tilted, no fold
@@ -86,7 +86,7 @@ internal static class RvSteps
 
         var part = new Part
         {
-            T = steps,
+            Transform = steps,
             LocalPos = steps.localPosition,
             LocalScale = steps.localScale,
             UpAxis = UpAxis(steps),
@@ -182,16 +182,16 @@ internal static class RvSteps
         var e = Ease(_t);
         foreach (var p in _moving)
         {
-            if (p.T == null) continue;
+            if (p.Transform == null) continue;
             if (p.UpAxis < 0)
             {
-                p.T.localPosition = p.LocalPos + p.SlideLocal * e;
+                p.Transform.localPosition = p.LocalPos + p.SlideLocal * e;
                 continue;
             }
             var s = p.LocalScale;
             s[p.UpAxis] *= Mathf.Lerp(1f, Folded, e);
-            p.T.localScale = s;
-            p.T.localPosition = p.LocalPos + p.SlideLocal * e + p.KeepTopLocal * e;
+            p.Transform.localScale = s;
+            p.Transform.localPosition = p.LocalPos + p.SlideLocal * e + p.KeepTopLocal * e;
         }
     }
 
@@ -206,11 +206,11 @@ internal static class RvSteps
         if (_loop != null) { MelonCoroutines.Stop(_loop); _loop = null; }
         foreach (var p in _moving)
         {
-            if (p.T == null) continue;
+            if (p.Transform == null) continue;
             try
             {
-                p.T.localPosition = p.LocalPos;
-                p.T.localScale = p.LocalScale;
+                p.Transform.localPosition = p.LocalPos;
+                p.Transform.localScale = p.LocalScale;
             }
             catch (Exception ex) { Core.Log.Warning("[Steps] setting the step back failed: " + ex.Message); }
         }
